@@ -18,8 +18,8 @@ public sealed record OverlayOptions(
     /// <summary>Les valeurs d'origine, pour la première trame avant qu'un réglage ne circule.</summary>
     public static readonly OverlayOptions Default = new(
         Mode: "pad",
-        X: SettingsStore.OverlayPositionDefault.x,
-        Y: SettingsStore.OverlayPositionDefault.y,
+        X: SettingsStore.OverlayPositionDefault.X,
+        Y: SettingsStore.OverlayPositionDefault.Y,
         Size: 100,
         Opacity: 70,
         Accent: "#8B5CF6",

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Threading;
 using CyviRio.Engine.Native;
-using CyviRio.Engine.Native.XInput;
+using static CyviRio.Engine.Native.XInput;
 using static CyviRio.Engine.Native.Hid;
 
 namespace CyviRio.Engine.Input;

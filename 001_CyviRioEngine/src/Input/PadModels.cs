@@ -62,7 +62,7 @@ internal static class PadModels
             System.Globalization.NumberStyles.HexNumber, null, out value);
     }
 
-    public static PadModelInfo? Identify(ushort vendor, ushort product, string? productName)
+    public static PadModelInfo? Identify(ushort vendor, ushort product, string? productName = null)
     {
         // Cleaned once here, so every name match below sees control-free, trimmed text, or null
         // when nothing usable is left.

@@ -45,7 +45,7 @@ internal static class PadNaming
     /// Any model not listed, None included, reads as an Xbox pad; the DualShock and DualSense names
     /// are the same in both languages.
     /// </summary>
-    public static string ModelName(HidModel model, string product, bool english) => model switch
+    public static string ModelName(HidModel model, string product, bool english = false) => model switch
     {
         HidModel.DualShock4 or HidModel.DualShock4Adapter => "DualShock 4",
         HidModel.DualSense => "DualSense",

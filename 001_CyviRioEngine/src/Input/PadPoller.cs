@@ -650,13 +650,13 @@ internal sealed partial class PadPoller : IDisposable
             bits |= 1u << 9;
         if ((buttons & XInput.RightThumb) != 0)
             bits |= 1u << 10;
-        if ((buttons & XInput.DpadUp) != 0)
+        if ((buttons & XInput.DPadUp) != 0)
             bits |= 1u << 11;
-        if ((buttons & XInput.DpadDown) != 0)
+        if ((buttons & XInput.DPadDown) != 0)
             bits |= 1u << 12;
-        if ((buttons & XInput.DpadLeft) != 0)
+        if ((buttons & XInput.DPadLeft) != 0)
             bits |= 1u << 13;
-        if ((buttons & XInput.DpadRight) != 0)
+        if ((buttons & XInput.DPadRight) != 0)
             bits |= 1u << 14;
 
         // Release sits an eighth lower than press, and at least 1 lower. With threshold 30, a
@@ -729,7 +729,7 @@ internal sealed partial class PadPoller : IDisposable
 
                 _posted |= mask;
                 // Only a press carries the configuration snapshot; a release does not.
-                _core.Post(new CoreCommand(CoreCommandKind.Press, input, now, Snapshot: config));
+                _core.Post(new CoreCommand(CoreCommandKind.Press, input, now, payload: config));
             }
             else if ((_posted & mask) != 0)
             {

@@ -12,3 +12,14 @@ internal sealed record LicenceReply(
     string? Certificate = null,
     string? OtherPc = null,
     DateTime? TransferAllowedAt = null);
+
+/// <summary>Le service d'activation en ligne.</summary>
+internal interface ILicenceService
+{
+    Task<LicenceReply> ActivateAsync(LicenceRequest request, CancellationToken ct);
+
+    Task<LicenceReply> TransferAsync(LicenceRequest request, CancellationToken ct);
+
+    /// <summary>Verdict du serveur sur une licence (« moved », « revoked »...), null quand rien n'est décidé.</summary>
+    Task<string?> CheckAsync(string licenceId, MachinePieces machine, CancellationToken ct);
+}

@@ -119,7 +119,7 @@ internal sealed class LicenceManager
 
         switch (decision.Phase)
         {
-            case TrialPhase.Ok:
+            case TrialPhase.Running:
                 Remember(decision);
                 return new LicenceSnapshot(LicenceStatus.Trial, decision.Remaining, "", null, _record.Notified);
             // Remember is not called here, so the stored start and last-seen keep their earlier

@@ -1,0 +1,4 @@
+namespace CyviRio.Engine.Licensing;
+
+/// <summary>Verdict de <see cref="TrialPolicy"/> sur l'essai.</summary>
+internal enum TrialPhase { Running, ClockBack, Ended }
