@@ -22,6 +22,28 @@ namespace CyviRio.Engine
             public static long Clamp(long value, long min, long max) => Math.Min(Math.Max(value, min), max);
         }
 
+        extension(double)
+        {
+            public static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
+        }
+
+        extension(StringSplitOptions)
+        {
+            public static StringSplitOptions TrimEntries => (StringSplitOptions)2;
+        }
+
+        /// <summary>
+        /// Split avec TrimEntries, que .NET Framework refuse ; trouvé avant celui de Polyfill, plus
+        /// éloigné dans les espaces de noms.
+        /// </summary>
+        public static string[] Split(this string text, char separator, StringSplitOptions options)
+        {
+            IEnumerable<string> parts = text.Split(separator);
+            if (((int)options & 2) != 0) parts = parts.Select(p => p.Trim());
+            if ((options & StringSplitOptions.RemoveEmptyEntries) != 0) parts = parts.Where(p => p.Length > 0);
+            return parts.ToArray();
+        }
+
         extension(HMACSHA256)
         {
             public static byte[] HashData(byte[] key, byte[] source)

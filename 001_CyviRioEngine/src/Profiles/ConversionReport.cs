@@ -5,4 +5,4 @@ namespace CyviRio.Engine.Profiles;
 /// </summary>
 internal sealed record ConversionReport(
 	int Profiles, int MacrosBefore, int CombosBefore, int MacrosAfter, int CombosAfter,
-	int Merged, int Renamed, int Reidentified, int Dropped, string BackupDir);
+	int Merged, int Renamed, int Reidentified, int Dropped, string? BackupDir);
