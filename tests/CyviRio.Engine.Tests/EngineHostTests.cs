@@ -6,43 +6,34 @@ namespace CyviRio.Engine.Tests;
 
 public sealed class EngineHostTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("host-").FullName;
-    private readonly EngineHost _host;
+    private readonly TestHost _test = new();
 
-    public EngineHostTests() =>
-        _host = new EngineHost(new EngineOptions { DataDirectory = _dir, InstallHooks = false, EnableGamepad = false,
-            InjectInput = false, ManualCore = true }, NullShellServices.Instance);
+    public void Dispose() => _test.Dispose();
 
-    public void Dispose()
-    {
-        _host.Dispose();
-        Directory.Delete(_dir, true);
-    }
-
-    private async Task<JsonNode?> Run(string type, JsonObject? payload = null) => await _host.HandleAsync(type, payload);
+    private Task<JsonNode?> Run(string type, JsonObject? payload = null) => _test.Run(type, payload);
 
     [Fact]
     public async Task MessagesAreAnsweredWithTheirIdAndRefusalsInTheUiLanguage()
     {
-        var reply = await _host.HandleMessageAsync(JsonNode.Parse("""{"type":"getSettings","id":7}"""));
+        var reply = await _test.Host.HandleMessageAsync(JsonNode.Parse("""{"type":"getSettings","id":7}"""));
         Assert.Equal(7, (int)reply["id"]!);
         Assert.True((bool)reply["payload"]!["ok"]!);
         Assert.Equal("fr", (string)reply["payload"]!["data"]!["language"]!);
 
         await Run("setSettings", new JsonObject { ["language"] = "en" });
-        reply = await _host.HandleMessageAsync(JsonNode.Parse("""{"type":"setSettings","id":8,"payload":{"toggleHotkey":"nope"}}"""));
+        reply = await _test.Host.HandleMessageAsync(JsonNode.Parse("""{"type":"setSettings","id":8,"payload":{"toggleHotkey":"nope"}}"""));
         Assert.Equal("Invalid shortcut.", (string)reply["payload"]!["error"]!);
-        reply = await _host.HandleMessageAsync(JsonNode.Parse("[1]"));
+        reply = await _test.Host.HandleMessageAsync(JsonNode.Parse("[1]"));
         Assert.False((bool)reply["payload"]!["ok"]!);
     }
 
     [Fact]
     public async Task SettingsAreMergedSavedAndReset()
     {
-        Assert.True(File.Exists(Path.Combine(_dir, "settings.json")));
+        Assert.True(File.Exists(Path.Combine(_test.Dir, "settings.json")));
         var data = await Run("setSettings", new JsonObject { ["deadzone"] = 5000, ["overlayMode"] = "sticks" });
         Assert.Equal(5000, (int)data!["deadzone"]!);
-        Assert.Contains("\"overlayMode\": \"sticks\"", File.ReadAllText(Path.Combine(_dir, "settings.json")));
+        Assert.Contains("\"overlayMode\": \"sticks\"", File.ReadAllText(Path.Combine(_test.Dir, "settings.json")));
 
         data = await Run("resetSettings");
         Assert.Equal("pad", (string)data!["overlayMode"]!);
@@ -74,7 +65,7 @@ public sealed class EngineHostTests : IDisposable
         Assert.Equal(id, (string)list.Single(p => (bool)p!["isDefault"]!)!["id"]!);
 
         await Run("deleteProfile", new JsonObject { ["id"] = defaultId });
-        Assert.False(File.Exists(Path.Combine(_dir, "profiles", defaultId + ".json")));
+        Assert.False(File.Exists(Path.Combine(_test.Dir, "profiles", defaultId + ".json")));
         await Assert.ThrowsAsync<EngineRequestException>(() => Run("getProfile", new JsonObject { ["id"] = defaultId }));
         Assert.Equal(0, (int)(await Run("macroUsage", new JsonObject { ["id"] = "m-none" }))!["bindings"]!);
     }

@@ -119,7 +119,8 @@ internal sealed class LicenceManager
 
         switch (decision.Phase)
         {
-            case TrialPhase.Running:
+            // Une raison de fin (licence transférée ou révoquée) clôt l'essai.
+            case TrialPhase.Running when _record.EndReason.Length == 0:
                 Remember(decision);
                 return new LicenceSnapshot(LicenceStatus.Trial, decision.Remaining, "", null, _record.Notified);
             // Remember is not called here, so the stored start and last-seen keep their earlier

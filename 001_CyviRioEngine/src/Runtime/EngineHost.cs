@@ -44,6 +44,7 @@ public sealed partial class EngineHost : IDisposable
         }
         _loadErrors.AddRange(_profiles.LoadErrors);
         _activeProfile = _profiles.Count > 0 ? _profiles.Default.Id : "";
+        _licenceManager = CreateLicence();
     }
 
     /// <summary>Le dossier où le moteur lit et écrit tout.</summary>
@@ -70,6 +71,7 @@ public sealed partial class EngineHost : IDisposable
     public void Start()
     {
         EngineLog.Info($"Moteur démarré ({DataDirectory})");
+        StartLicenceClock();
     }
 
     /// <summary>Le rendu de la page est mort : l'état côté interface est oublié.</summary>
@@ -79,14 +81,23 @@ public sealed partial class EngineHost : IDisposable
     }
 
     /// <summary>Exécute une commande et rend ses données ; lève EngineRequestException en cas de refus.</summary>
-    public Task<JsonNode?> HandleAsync(string type, JsonNode? payload = null)
+    public async Task<JsonNode?> HandleAsync(string type, JsonNode? payload = null)
     {
+        var args = payload as JsonObject;
+        if (_disposed) throw Closed();
+        // Celles qui attendent (réseau, dialogue, entrée) ne tiennent pas le verrou pendant l'attente.
+        switch (type)
+        {
+            case "activateLicence": return await ActivateLicenceAsync(args).ConfigureAwait(false);
+        }
         lock (_sync)
         {
-            if (_disposed) throw new EngineRequestException("Moteur fermé.", "Engine closed.");
-            return Task.FromResult(Dispatch(type, payload as JsonObject));
+            if (_disposed) throw Closed();
+            return Dispatch(type, args);
         }
     }
+
+    private static EngineRequestException Closed() => new("Moteur fermé.", "Engine closed.");
 
     /// <summary>Un message brut de la page et sa réponse complète ; ne lève jamais.</summary>
     public async Task<JsonNode> HandleMessageAsync(JsonNode? message)
@@ -187,6 +198,13 @@ public sealed partial class EngineHost : IDisposable
             }
             case "getState":
                 return State();
+            case "getLicence":
+                EvaluateLicence();
+                return LicenceJson();
+            case "licenceNotified":
+                _licenceManager.MarkNotified();
+                EvaluateLicence();
+                return LicenceJson();
             default:
                 throw new EngineRequestException("Commande inconnue : " + type, "Unknown command: " + type);
         }
@@ -240,6 +258,7 @@ public sealed partial class EngineHost : IDisposable
         state["conversion"] = new JsonArray((English ? _profiles.ConversionMessagesEn : _profiles.ConversionMessages)
             .Select(m => (JsonNode)m).ToArray());
         state["loadErrors"] = new JsonArray(_loadErrors.Select(m => (JsonNode)m).ToArray());
+        state["licence"] = LicenceJson();
         return state;
     }
 
@@ -251,6 +270,14 @@ public sealed partial class EngineHost : IDisposable
 
     private void Post(string type, JsonNode payload) => EventPosted?.Invoke(type, payload);
 
+    /// <summary>Un jeu lié à un profil est au premier plan.</summary>
+    private bool GameInForeground => false;
+
+    /// <summary>Remet au routeur la configuration due : vide quand c'est coupé ou bloqué.</summary>
+    private void ApplyRemapping()
+    {
+    }
+
     public void Dispose()
     {
         lock (_sync)
@@ -258,6 +285,7 @@ public sealed partial class EngineHost : IDisposable
             if (_disposed) return;
             _disposed = true;
         }
+        _licenceTimer?.Dispose();
         EngineLog.Info("Moteur arrêté");
     }
 }
