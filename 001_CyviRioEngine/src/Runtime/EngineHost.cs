@@ -89,6 +89,8 @@ public sealed partial class EngineHost : IDisposable
         switch (type)
         {
             case "activateLicence": return await ActivateLicenceAsync(args).ConfigureAwait(false);
+            case "exportProfile": return await ExportProfileAsync(args).ConfigureAwait(false);
+            case "importProfile": return await ImportProfileAsync().ConfigureAwait(false);
         }
         lock (_sync)
         {
@@ -198,6 +200,8 @@ public sealed partial class EngineHost : IDisposable
             }
             case "getState":
                 return State();
+            case "confirmImport":
+                return ConfirmImport(payload);
             case "getLicence":
                 EvaluateLicence();
                 return LicenceJson();
