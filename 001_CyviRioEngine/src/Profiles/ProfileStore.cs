@@ -504,6 +504,7 @@ internal sealed class ProfileStore
     {
         if (!_profiles.Remove(id)) return false;
         _revisions.Remove(id);
+        _unconverted.Remove(id);
         string f = PathOf(id);
         if (File.Exists(f)) File.Delete(f);
         if (_profiles.Count == 0)
