@@ -45,6 +45,8 @@ public sealed partial class EngineHost
         lock (_sync)
         {
             var profile = ProfileSanitizer.Sanitize(file.Profile);
+            // Un identifiant neuf dès l'aperçu : un profil réimporté voit ses jeux disputés par son original.
+            profile.Id = _profiles.NewProfileId();
             var done = ImportGuard.Neutralize(profile);
             var conflicts = new JsonArray(ImportGuard.Conflicts(profile, _profiles).Select(c => (JsonNode)new JsonObject
                 { ["game"] = c.Game, ["ownerId"] = c.OwnerId, ["ownerName"] = c.OwnerName }).ToArray());
@@ -53,14 +55,13 @@ public sealed partial class EngineHost
         }
     }
 
-    /// <summary>Les jeux disputés sont tranchés, le profil prend un nouvel identifiant et ses macros entrent dans la bibliothèque.</summary>
+    /// <summary>Les jeux disputés sont tranchés, le profil prend un nom libre et ses macros entrent dans la bibliothèque.</summary>
     private JsonNode ConfirmImport(JsonObject? args)
     {
         var p = _pendingImport ?? throw new EngineRequestException("Aucun import en attente.", "No import is waiting.");
         _pendingImport = null;
         foreach (var owner in ImportGuard.ResolveConflicts(p, _profiles, Json.Bool(args?["takeGames"]) ?? false))
             _profiles.Save(owner);
-        p.Id = _profiles.NewProfileId();
         p.Name = _profiles.UniqueName(p.Name, p.Id);
         p.IsDefault = false;
         LibraryMerge.Merge(_profiles.Library, p);
