@@ -92,7 +92,7 @@ abstract class OverlayGamepadRenderer:OverlayRenderer {
 		if(stick>=0&&Look.TrailOnFullPad) {
 			long now=Clock.Invoke();
 			_trails[stick].Observe(now,dx,dy);
-			Look.Trail(g,_trails[stick],now,c.X,c.Y,limit,SvgHairline,_capR*_capScale);
+			Look.Trail(g,_trails[stick],now,c.X,c.Y,limit,SvgHairline,_capR*_capScale,false);
 		}
 		if(stick>=0)Look.Direction(g,c,StickWellR*_capScale,dx,dy);
 		Look.Cap(g,new PointF(c.X+dx*limit,c.Y-dy*limit),_capR*_capScale,clicked);

@@ -117,7 +117,7 @@ abstract class OverlayLook : IDisposable
     public virtual bool TrailOnFullPad => false;
 
     /// <summary>One button's feedback for a pressed state.</summary>
-    public abstract void Pressed(Graphics g, GraphicsPath shape, float rim);
+    public abstract void Pressed(Graphics g, GraphicsPath shape, float rim = 0);
 
     /// <summary>
     /// Feedback while a button lights: the pressed feedback, clipped to the given part
@@ -169,7 +169,7 @@ abstract class OverlayLook : IDisposable
     public virtual void Direction(Graphics g, PointF c, float edge, float x, float y) { }
 
     /// <summary>A glyph. Fill and stroke are what to draw; either may be null.</summary>
-    public abstract void Glyph(Graphics g, GraphicsPath fill, GraphicsPath stroke, float strokeWidth, Tone tone, bool pressed);
+    public abstract void Glyph(Graphics g, GraphicsPath fill, GraphicsPath stroke, float strokeWidth, Tone tone, bool pressed = false);
 
     /// <summary>Blends two colours, with t clamped to [0, 1].</summary>
     public static Color Mix(Color a, Color b, float t)

@@ -214,7 +214,7 @@ internal sealed class OverlayNeonLook : OverlayLook
             Weight.Line2 => U(1.2f),
             _ => U(1.5f),
         };
-        bool keys = weight is Weight.Main or Weight.Key; // a real key body carries the flat fill; the rest carry none
+        bool keys = weight is Weight.Key; // a real key body carries the flat fill; the rest carry none
         Stroke(g, shape, width, keys ? GlassLight : (Color?)null, glowAlpha: weight == Weight.Line2 ? 110f : 150f);
     }
 

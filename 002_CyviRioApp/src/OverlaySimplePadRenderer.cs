@@ -143,7 +143,7 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
         if (options.PlayStation)
         {
             PointF up = _faces[0].Center, down = _faces[1].Center, left = _faces[2].Center, right = _faces[3].Center;
-            marks[0] = (null, OverlayRenderer.Polygon(P(up, 0, -r), P(up, r * 0.95f, r * 0.65f), P(up, -r * 0.95f, r * 0.65f)));
+            marks[0] = (null, OverlayRenderer.Polygon([P(up, 0, -r), P(up, r * 0.95f, r * 0.65f), P(up, -r * 0.95f, r * 0.65f)]));
             var cross = new GraphicsPath();
             float q = r * 0.75f;
             cross.AddLine(P(down, -q, -q), P(down, q, q));
@@ -260,7 +260,7 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
             Look.Lit(g, _facesPressed[i], 0f);
             Look.Ring(g, _facesPressed[i]);
             if (_marks is { } glyphMarks)
-                Look.Glyph(g, glyphMarks[i].Glyph, glyphMarks[i].Icon, MarkStroke, OverlayLook.Tone.Bright, lit: true);
+                Look.Glyph(g, glyphMarks[i].Glyph, glyphMarks[i].Icon, MarkStroke, OverlayLook.Tone.Bright, true);
         }
         Disc(g, _l.Ls, LsR, _lsDisc, p.Lx, p.Ly, p.IsDown(0x0040), _trails[0], now);
         if (_l.Rs is { } r) Disc(g, r, RsR, _rsDisc, p.Rx, p.Ry, p.IsDown(0x0080), _trails[1], now);
@@ -270,7 +270,7 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
     private void Lit(Graphics g, GraphicsPath shape, GraphicsPath text)
     {
         Look.Lit(g, shape, 1.5f);
-        Look.LitText(g, text, null, lit: true);
+        Look.LitText(g, text, null, true);
     }
 
     private void Trigger(Graphics g, GraphicsPath shape, RectangleF box, byte level, bool fromLeft, GraphicsPath text)
@@ -283,7 +283,7 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
         bool pressed = level >= TriggerPressed;
 
         Look.LitLevel(g, shape, fill, fromLeft ? OverlayLook.Side.Left : OverlayLook.Side.Right, pressed, 1.5f);
-        Look.LitText(g, text, fill, lit: pressed);
+        Look.LitText(g, text, fill, pressed);
     }
 
     private void Disc(Graphics g, PointF c, float ring, float r, short x, short y, bool clicked, OverlayStickParts.Trail? trail, long now)

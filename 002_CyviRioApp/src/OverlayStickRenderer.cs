@@ -140,7 +140,7 @@ internal sealed class OverlayStickRenderer : OverlayRenderer
         Look.Trail(g, _trail, now, Center, Center, R, TrailW, _puckR, true);
         Look.Direction(g, new PointF(Center, Center), R, px, py);
         Look.Puck(g, new PointF(sx, sy), _puckR,
-            beyond ? OverlayLook.PuckState.Dodge : dead ? OverlayLook.PuckState.Dead : OverlayLook.PuckState.Normal);
+            beyond ? OverlayLook.PuckState.Beyond : dead ? OverlayLook.PuckState.Dead : OverlayLook.PuckState.Normal);
         if (_glyphs != null)
         {
             float mid = 113.5f;

@@ -200,7 +200,7 @@ internal static partial class InputIds
             Span<char> buffer = stackalloc char[64];
             fixed (char* p = buffer)
             {
-                var length = Win32.GetKeyNameTextW(scanOnly, p, buffer.Length);
+                var length = OperatingSystem.IsWindows() ? Win32.GetKeyNameTextW(scanOnly, p, buffer.Length) : 0;
                 if (length > 0)
                     return new string(p, 0, length);
             }
