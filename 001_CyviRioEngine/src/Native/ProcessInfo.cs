@@ -109,6 +109,16 @@ internal static class ProcessInfo
         return nameSpan.IsEmpty ? null : nameSpan.ToString();
     }
 
+    /// <summary>Les fenêtres de premier niveau qu'un utilisateur voit, dans l'ordre de Windows.</summary>
+    public static unsafe List<nint> VisibleWindows()
+    {
+        var list = new List<nint>();
+        var handle = GCHandle.Alloc(list);
+        try { Win32.EnumWindows(&EnumProc, GCHandle.ToIntPtr(handle)); }
+        finally { handle.Free(); }
+        return list;
+    }
+
     // Rappel d'énumération des fenêtres : garde les fenêtres visibles, sans propriétaire,
     // hors fenêtres outils et non masquées (cloaked), dans la liste passée par GCHandle.
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvStdcall) })]

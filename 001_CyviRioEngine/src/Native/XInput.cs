@@ -108,6 +108,30 @@ internal static class XInput
     }
 
     /// <summary>
+    /// Lit l'état d'un emplacement (0 à 3). Sans DLL liée, l'emplacement passe pour vide.
+    /// </summary>
+    public static unsafe uint GetState(uint slot, State* state) =>
+        _getState != null ? _getState(slot, state) : ErrorDeviceNotConnected;
+
+    /// <summary>
+    /// La batterie d'une manette : "wired" sur câble, sinon son niveau ("empty", "low",
+    /// "medium", "full") ; "unknown" sans la fonction, en cas d'échec ou de type inconnu.
+    /// </summary>
+    public static unsafe string GetBattery(uint slot)
+    {
+        if (_getBattery == null) { return "unknown"; }
+        BatteryInformation info;
+        // Device type 0 = BATTERY_DEVTYPE_GAMEPAD (the headset is 1).
+        if (_getBattery(slot, 0, &info) != ErrorSuccess) { return "unknown"; }
+        return info.BatteryType switch
+        {
+            BatteryTypeWired => "wired",
+            BatteryTypeDisconnected or BatteryTypeUnknown => "unknown",
+            _ => info.BatteryLevel switch { 0 => "empty", 1 => "low", 2 => "medium", _ => "full" },
+        };
+    }
+
+    /// <summary>
     /// The native call writes into this struct by layout, so field order and sizes must not change.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
