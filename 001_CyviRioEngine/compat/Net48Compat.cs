@@ -1,6 +1,7 @@
 // Compilé pour net48 seulement : ce que .NET Framework, Polyfill et PolySharp n'ont pas.
 using System.Diagnostics;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
 namespace CyviRio.Engine
@@ -42,6 +43,23 @@ namespace CyviRio.Engine
             if (((int)options & 2) != 0) parts = parts.Select(p => p.Trim());
             if ((options & StringSplitOptions.RemoveEmptyEntries) != 0) parts = parts.Where(p => p.Length > 0);
             return parts.ToArray();
+        }
+
+        extension(Marshal)
+        {
+            public static int GetLastPInvokeError() => Marshal.GetLastWin32Error();
+        }
+
+        extension(string)
+        {
+            /// <summary>string.Create(provider, $"...") : le texte formaté dans la culture donnée.</summary>
+            public static string Create(IFormatProvider? provider, FormattableString text) => text.ToString(provider);
+        }
+
+        /// <summary>Exchange(ref IntPtr) de .NET Framework ne prend pas un entier : la forme nint.</summary>
+        extension(Interlocked)
+        {
+            public static nint Exchange(ref nint location, nint value) => Interlocked.Exchange(ref location, (IntPtr)value);
         }
 
         extension(HMACSHA256)
@@ -86,5 +104,51 @@ namespace System.Net.Http
     internal sealed class SocketsHttpHandler : HttpClientHandler
     {
         public TimeSpan ConnectTimeout { get; set; }
+    }
+}
+
+namespace System.Runtime.InteropServices
+{
+    /// <summary>
+    /// NativeLibrary de .NET récent, réduit à ce qu'appelle XInput : LoadLibraryExW et GetProcAddress.
+    /// Hors de Windows (Mono), rien ne se charge.
+    /// </summary>
+    internal static class NativeLibrary
+    {
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+        private static extern nint LoadLibraryExW(string name, nint file, uint flags);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Ansi, ExactSpelling = true, BestFitMapping = false)]
+        private static extern nint GetProcAddress(nint module, string name);
+
+        public static bool TryLoad(string libraryName, System.Reflection.Assembly assembly, DllImportSearchPath? searchPath, out nint handle)
+        {
+            // LOAD_LIBRARY_SEARCH_SYSTEM32 = 0x800.
+            uint flags = searchPath == DllImportSearchPath.System32 ? 0x800u : 0u;
+            try { handle = LoadLibraryExW(libraryName, 0, flags); }
+            catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { handle = 0; }
+            return handle != 0;
+        }
+
+        public static bool TryGetExport(nint handle, string name, out nint address)
+        {
+            address = handle == 0 ? 0 : GetProcAddress(handle, name);
+            return address != 0;
+        }
+    }
+
+    /// <summary>NativeMemory de .NET récent, sur le tas global de Windows (AllocHGlobal).</summary>
+    internal static unsafe class NativeMemory
+    {
+        public static void* AllocZeroed(nuint byteCount)
+        {
+            var p = (void*)Marshal.AllocHGlobal((nint)Math.Max(byteCount, 1u));
+            new Span<byte>(p, (int)byteCount).Clear();
+            return p;
+        }
+
+        public static void* AllocZeroed(nuint elementCount, nuint elementSize) => AllocZeroed(checked(elementCount * elementSize));
+
+        public static void Free(void* ptr) { if (ptr != null) Marshal.FreeHGlobal((nint)ptr); }
     }
 }

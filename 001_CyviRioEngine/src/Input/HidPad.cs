@@ -228,7 +228,7 @@ internal sealed unsafe class HidPad
         int length = 0;
         while (length < ProductChars && buffer[length] != 0)
             length++;
-        return PadNaming.CleanProduct(new string(buffer[..length]));
+        return PadNaming.CleanProduct(buffer[..length].ToString());
     }
 
     private void Consume(uint bytes)
@@ -369,7 +369,7 @@ internal sealed unsafe class HidPad
         // 259 is the pending status that the kernel keeps in InternalLow until the read completes.
         // Freeing the buffer and frame then would let the kernel write into freed memory, so the
         // caller has to try again later.
-        if (_pending && Volatile.Read(ref _overlapped->InternalLow) == 259)
+        if (_pending && (nint)Volatile.Read(ref _overlapped->InternalLow) == 259)
             return false;
         _pending = false;
         NativeMemory.Free(_overlapped);

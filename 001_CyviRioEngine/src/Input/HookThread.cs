@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using CyviRio.Engine.Native;
 using CyviRio.Engine.Runtime;
+using CyviRio.Engine.Output;
 
 namespace CyviRio.Engine.Input;
 
@@ -232,7 +233,7 @@ internal sealed partial class HookThread : IDisposable
     internal static unsafe bool RouteKey(InputRouter router, Win32.KBDLLHOOKSTRUCT* k)
     {
         // Events carrying this extra-info marker bypass the router and pass on.
-        if (k->dwExtraInfo == 0x4D4F4C49)
+        if (k->dwExtraInfo == SendInputSink.Marker)
             return false;
         return router.OnRawKey(k->vkCode, k->scanCode, k->flags, Stopwatch.GetTimestamp());
     }
@@ -256,7 +257,7 @@ internal sealed partial class HookThread : IDisposable
 
     internal static unsafe bool RouteMouse(InputRouter router, int message, Win32.MSLLHOOKSTRUCT* m)
     {
-        if (m->dwExtraInfo == 0x4D4F4C49)
+        if (m->dwExtraInfo == SendInputSink.Marker)
             return false;
         int index;
         bool down;

@@ -79,7 +79,7 @@ internal static class PadNaming
         }
         // Trimming comes after the cut, so leading spaces use up part of the 48; "\0 Victrix Pro
         // BFG " comes back as "Victrix Pro BFG".
-        var clean = new string(kept[..length]).Trim();
+        var clean = kept[..length].ToString().Trim();
         // A string made only of control characters passes the check above and ends here as null.
         return clean.Length == 0 ? null : clean;
     }
