@@ -12,7 +12,7 @@ namespace CyviRio.Engine.Tests;
 public class CoreTests
 {
     private static readonly long Ms = Stopwatch.Frequency / 1000;
-    private const int B = 0x30, C = 0x2e, X = 0x2d;
+    private const int B = 0x30, C = 0x2e, X = 0x2d, Z = 0x2c;
 
     private static readonly ActionModel Jump = new() { Kind = "keys", Outputs = ["key:11", "mouse:Right"], Jump = "mouse:Right" };
 
@@ -129,23 +129,30 @@ public class CoreTests
     [Fact]
     public void StopAllReleasesBindingsAndStopsMacrosAndTestRuns()
     {
-        var lib = Library(Macro("t", "key:1f", 0, 100));
+        var lib = Library(Macro("t", "key:1f", 0, 100), Macro("o", "key:2f", 0, 100));
         var rig = new Rig(lib, Bind("key:30", new() { Kind = "key", Output = "key:20" }), Bind("key:2e", Jump),
-            Bind("key:2d", new() { Kind = "macro", MacroId = "m", Trigger = "toggle" }));
+            Bind("key:2d", new() { Kind = "macro", MacroId = "m", Trigger = "toggle" }),
+            Bind("key:2c", new() { Kind = "macro", MacroId = "o" }));
         rig.Key(B, true, 0);
         rig.Key(C, true, 0);
         rig.Key(X, true, 0);
         rig.Key(X, false, 1);
+        rig.Key(Z, true, 1);
         rig.Core.Post(new(CoreCommandKind.TestMacro, 0, rig.T + 2 * Ms, MacroCompiler.Compile(lib.Macros[1]), 7));
         rig.At(5);
-        Assert.Equal(2, rig.Core.ActiveJobCount);
+        Assert.Equal(3, rig.Core.ActiveJobCount);
 
         rig.Core.Post(new(CoreCommandKind.StopAll, 0, 0));
         rig.At(6);
         rig.At(200);
-        Assert.Equal("+key:20@0 +key:11@0 +key:1e@0 +key:1f@5 -key:11@6 -key:20@6 -key:1f@6 -key:1e@6", rig.Take());
+        Assert.Equal("+key:20@0 +key:11@0 +key:1e@0 +key:2f@1 +key:1f@5 -key:2f@6 -key:11@6 -key:20@6 -key:1f@6 -key:1e@6", rig.Take());
         Assert.Equal(0, rig.Core.ActiveJobCount);
         Assert.Contains(rig.Runs, r => r is { Test: true, Interrupted: true, RunId: 7, MacroId: "t" });
+
+        // Le vrai relâchement arrive encore à sa liaison : Once repart au prochain appui.
+        rig.Key(Z, false, 210);
+        rig.Key(Z, true, 220);
+        Assert.Equal("+key:2f@220", rig.Take());
     }
 
     [Fact]
