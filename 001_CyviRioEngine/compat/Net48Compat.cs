@@ -1,6 +1,7 @@
 // Compilé pour net48 seulement : ce que .NET Framework, Polyfill et PolySharp n'ont pas.
 using System.Diagnostics;
 using System.Net.Http;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
@@ -60,6 +61,20 @@ namespace CyviRio.Engine
         extension(Interlocked)
         {
             public static nint Exchange(ref nint location, nint value) => Interlocked.Exchange(ref location, (IntPtr)value);
+        }
+
+        /// <summary>Les formes de Volatile que .NET Framework n'a pas : l'écriture d'un nint, la lecture par in.</summary>
+        extension(Volatile)
+        {
+            public static void Write(ref nint location, nint value) => Volatile.Write(ref location, (IntPtr)value);
+            public static ulong Read(in ulong location) => Volatile.Read(ref Unsafe.AsRef(in location));
+        }
+
+        /// <summary>Un IntPtr comparé à un entier, comme le permet .NET récent.</summary>
+        extension(IntPtr)
+        {
+            public static bool operator ==(IntPtr left, int right) => (long)left == right;
+            public static bool operator !=(IntPtr left, int right) => (long)left != right;
         }
 
         extension(HMACSHA256)

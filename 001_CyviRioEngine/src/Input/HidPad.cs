@@ -231,6 +231,55 @@ internal sealed unsafe class HidPad
         return PadNaming.CleanProduct(buffer[..length].ToString());
     }
 
+    /// <summary>
+    /// Prend sans attendre les rapports arrivés, 32 au plus, et laisse une lecture chevauchée
+    /// posée pour le suivant. Toute erreur autre que l'attente ou un rapport tronqué donne
+    /// Failed, avec son code dans LastError.
+    /// </summary>
+    public HidPollResult Poll()
+    {
+        Updated = false;
+        if (_handle == 0)
+            return HidPollResult.Failed;
+        var result = HidPollResult.Idle;
+        for (int i = 0; i < MaxReportsPerPoll; i++)
+        {
+            int error;
+            if (!_pending)
+            {
+                *_overlapped = default;
+                // 997 : ERROR_IO_PENDING, 234 : ERROR_MORE_DATA (rapport plus long que le tampon).
+                if (!ReadFile(_handle, _buffer, (uint)_reportLength, null, _overlapped) &&
+                    (error = Marshal.GetLastPInvokeError()) is not (997 or 234))
+                    return Fail(error);
+                _pending = true;
+            }
+            uint bytes;
+            if (!GetOverlappedResult(_handle, _overlapped, &bytes, false))
+            {
+                error = Marshal.GetLastPInvokeError();
+                // 996 : ERROR_IO_INCOMPLETE, la lecture reste posée jusqu'au prochain passage.
+                if (error == 996)
+                    return result;
+                if (error != 234)
+                {
+                    _pending = false;
+                    return Fail(error);
+                }
+            }
+            _pending = false;
+            Consume(bytes);
+            result = HidPollResult.Data;
+        }
+        return result;
+    }
+
+    private HidPollResult Fail(int error)
+    {
+        LastError = error;
+        return HidPollResult.Failed;
+    }
+
     private void Consume(uint bytes)
     {
         // The byte count is clamped to the buffer size, and a read of zero bytes is not a report.

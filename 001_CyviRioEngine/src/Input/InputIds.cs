@@ -2,6 +2,10 @@ namespace CyviRio.Engine.Input;
 
 internal static partial class InputIds
 {
+    /// <summary>Codes des boutons de souris, tels que le routeur les tient : MouseBase + bouton.</summary>
+    public const int Left = MouseBase + MouseLeft, Right = MouseBase + MouseRight, Wheel = MouseBase + MouseMiddle,
+        Xbutton1 = MouseBase + MouseX1, Xbutton2 = MouseBase + MouseX2;
+
     /// <summary>
     /// Identifiant texte d'un code, inverse de <see cref="TryParse"/> : « key:1e », « key:e01c »,
     /// « mouse:Left », « pad:LT ». Chaîne vide pour un code hors plage. Mis en cache dans Names.
