@@ -51,8 +51,9 @@ public class CoreWebView2
 
     public void Reload() => Navigate(Source, userInitiated: false);
 
-    // Aucun script ne tourne : la valeur JSON d'un script sans résultat.
-    public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("null");
+    // Aucun script ne tourne : la valeur JSON d'un script sans résultat, ou ce que rend la page.
+    public Task<string> ExecuteScriptAsync(string javaScript) =>
+        Task.FromResult(ScriptResult?.Invoke(javaScript) ?? "null");
 
     public void PostWebMessageAsJson(string webMessageAsJson)
     {
@@ -73,6 +74,9 @@ public class CoreWebView2
                 return _posted.ToArray();
         }
     }
+
+    // La page répond à un script de l'hôte par une valeur JSON (null : pas de réponse).
+    public Func<string, string?>? ScriptResult { get; set; }
 
     // Chaque message posté à la page, sur le thread qui l'a posté.
     public event Action<string>? MessagePosted;

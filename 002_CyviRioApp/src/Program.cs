@@ -1,0 +1,107 @@
+using CyviRio.Engine;
+using CyviRio.Engine.Runtime;
+
+namespace CyviRio.App;
+
+// Démarrage : une instance, le moteur, la fenêtre (sauf --minimized) et l'icône de notification.
+internal static class Program
+{
+    private const int SignalPollMs = 250;
+
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        var options = AppOptions.Parse(args);
+        // L'issue des mises à jour passera par UpdateRestart.OpenSingleInstance.
+        using var instance = new SingleInstance(options.InstanceKey);
+        if (!instance.IsFirst)
+        {
+            // Déjà lancé : la première instance se montre, ou quitte avec --quit.
+            instance.Send(options.Quit ? SingleInstance.QuitSignal : SingleInstance.ShowSignal);
+            return;
+        }
+        if (options.Quit)
+            return;
+
+        var dataDirectory = options.DataDirectory ?? EngineOptions.DefaultDataDirectory();
+        EngineLog.Configure(Path.Combine(dataDirectory, "logs"));
+
+#if NET
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#endif
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+
+        var shell = new WinFormsShell();
+        using var engine = new EngineHost(new EngineOptions { DataDirectory = options.DataDirectory }, shell);
+        shell.Engine = engine;
+        engine.Start();
+
+        using var icon = LoadIcon();
+        MainWindow? window = null;
+        engine.EventPosted += (type, payload) => Volatile.Read(ref window)?.PostEvent(type, payload);
+
+        void ShowWindow()   // recréée si elle a été fermée
+        {
+            var shown = window;
+            if (shown is null || shown.IsDisposed)
+            {
+                var created = shown = new MainWindow(engine, shell, options.WebViewDataDirectory, icon);
+                created.FormClosed += (_, _) => Interlocked.CompareExchange(ref window, null, created);
+                Volatile.Write(ref window, created);
+                created.Show();
+            }
+            shown.BringToFrontAndActivate();
+        }
+
+        using var menu = new ContextMenuStrip
+        {
+            Renderer = new DarkMenuRenderer(),
+            BackColor = DarkMenuRenderer.Back,
+            ForeColor = DarkMenuRenderer.Fore,
+        };
+        var showItem = menu.Items.Add("", null, (_, _) => ShowWindow());
+        var quitItem = menu.Items.Add("", null, (_, _) => Application.Exit());
+        void NameItems()   // la langue peut changer dans les réglages
+        {
+            showItem.Text = Texts.TrayShow(shell.English());
+            quitItem.Text = Texts.TrayQuit(shell.English());
+        }
+        NameItems();
+        menu.Opening += (_, _) => NameItems();
+        using var tray = new NotifyIcon
+        {
+            Icon = icon,
+            Text = Texts.AppName,
+            ContextMenuStrip = menu,
+        };
+        tray.Visible = true;
+
+        using var signals = new System.Windows.Forms.Timer { Interval = SignalPollMs };
+        signals.Tick += (_, _) =>
+        {
+            switch (instance.Receive())
+            {
+                case SingleInstance.ShowSignal: ShowWindow(); break;
+                case SingleInstance.QuitSignal: Application.Exit(); break;
+            }
+        };
+        signals.Start();
+
+        if (!options.Minimized)
+            ShowWindow();
+        Application.Run();
+
+        signals.Stop();
+        tray.Visible = false;
+        window?.Dispose();
+    }
+
+    // Icône vierge embarquée : le dessin manque.
+    private static Icon LoadIcon()
+    {
+        using var stream = typeof(Program).Assembly.GetManifestResourceStream("app.ico")!;
+        return new Icon(stream);
+    }
+}
