@@ -93,7 +93,7 @@ internal abstract class OverlayRenderer : IDisposable
     /// <summary>True while the design asks for repaints between presses.</summary>
     public virtual bool Animating => false;
 
-    /// <summary>Fills the mask of keys the design does not draw; none by default.</summary>
+    /// <summary>Fills the mask of keys the design draws; none by default.</summary>
     public virtual void FillKeyMask(Span<ulong> mask) => mask.Clear();
 
     protected static bool IsDown(ReadOnlySpan<ulong> keys, int code)

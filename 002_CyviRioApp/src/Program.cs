@@ -40,6 +40,7 @@ internal static class Program
 
         using var icon = LoadIcon();
         MainWindow? window = null;
+        using var overlay = OverlayWindow.Attach(engine, options.OverlayDemo);
         engine.EventPosted += (type, payload) => Volatile.Read(ref window)?.PostEvent(type, payload);
 
         void ShowWindow()   // recréée si elle a été fermée
@@ -50,6 +51,7 @@ internal static class Program
                 var created = shown = new MainWindow(engine, shell, options.WebViewDataDirectory, icon);
                 created.FormClosed += (_, _) => Interlocked.CompareExchange(ref window, null, created);
                 Volatile.Write(ref window, created);
+                overlay.Follow(created);
                 created.Show();
             }
             shown.BringToFrontAndActivate();
@@ -62,10 +64,12 @@ internal static class Program
             ForeColor = DarkMenuRenderer.Fore,
         };
         var showItem = menu.Items.Add("", null, (_, _) => ShowWindow());
+        var overlayItem = menu.Items.Add("", null, (_, _) => overlay.Toggle());
         var quitItem = menu.Items.Add("", null, (_, _) => Application.Exit());
         void NameItems()   // la langue peut changer dans les réglages
         {
             showItem.Text = Texts.TrayShow(shell.English());
+            overlayItem.Text = Texts.TrayOverlay(shell.English());
             quitItem.Text = Texts.TrayQuit(shell.English());
         }
         NameItems();
@@ -91,6 +95,8 @@ internal static class Program
 
         if (!options.Minimized)
             ShowWindow();
+        if (options.Overlay || options.OverlayDemo)
+            overlay.Show();
         Application.Run();
 
         signals.Stop();

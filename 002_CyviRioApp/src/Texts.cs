@@ -14,4 +14,6 @@ internal static class Texts
     public static string TrayShow(bool english) => english ? "Open" : "Ouvrir";
 
     public static string TrayQuit(bool english) => english ? "Quit" : "Quitter";
+
+    public static string TrayOverlay(bool english) => english ? "In-game overlay" : "Overlay en jeu";
 }
