@@ -18,7 +18,7 @@ public sealed partial class EngineHost : IDisposable
     private readonly List<string> _loadErrors = [];
     private SettingsModel _settings;
     private string _activeProfile = "";
-    private bool _enabled = true;
+    private volatile bool _enabled = true;
     private bool _disposed;
 
     public EngineHost(EngineOptions options, IShellServices shell)
@@ -43,7 +43,7 @@ public sealed partial class EngineHost : IDisposable
             _loadErrors.Add(error.Message);
         }
         _loadErrors.AddRange(_profiles.LoadErrors);
-        _activeProfile = _profiles.Count > 0 ? _profiles.Default.Id : "";
+        CreateRemapping();
         _licenceManager = CreateLicence();
     }
 
@@ -59,7 +59,11 @@ public sealed partial class EngineHost : IDisposable
     private bool English => Language == "en";
 
     /// <summary>La fenêtre montre l'interface ; l'échantillonnage des entrées n'a lieu qu'alors.</summary>
-    public bool UiOpen { get; set; }
+    public bool UiOpen
+    {
+        get => _poller.UiOpen;
+        set => _poller.UiOpen = value;
+    }
 
     /// <summary>Un évènement pour la page : (type, payload). Peut partir de n'importe quel fil.</summary>
     public event Action<string, JsonNode>? EventPosted;
@@ -67,10 +71,14 @@ public sealed partial class EngineHost : IDisposable
     /// <summary>Chaque exécution de macro terminée ou interrompue.</summary>
     public event Action<MacroRunInfo>? MacroRunCompleted;
 
+    /// <summary>De nouveaux réglages sont en vigueur (l'overlay se redessine).</summary>
+    public event Action? SettingsApplied;
+
     /// <summary>Démarre les parties vivantes du moteur.</summary>
     public void Start()
     {
         EngineLog.Info($"Moteur démarré ({DataDirectory})");
+        StartRemapping();
         StartLicenceClock();
     }
 
@@ -78,6 +86,12 @@ public sealed partial class EngineHost : IDisposable
     public void InterfaceGone()
     {
         UiOpen = false;
+        lock (_sync)
+        {
+            _router.Capture?.TryComplete(-1);
+            _router.Recorder = _recording = null;
+            _pendingImport = null;
+        }
     }
 
     /// <summary>Exécute une commande et rend ses données ; lève EngineRequestException en cas de refus.</summary>
@@ -91,6 +105,7 @@ public sealed partial class EngineHost : IDisposable
             case "activateLicence": return await ActivateLicenceAsync(args).ConfigureAwait(false);
             case "exportProfile": return await ExportProfileAsync(args).ConfigureAwait(false);
             case "importProfile": return await ImportProfileAsync().ConfigureAwait(false);
+            case "captureInput": return await CaptureInputAsync(args).ConfigureAwait(false);
         }
         lock (_sync)
         {
@@ -202,6 +217,15 @@ public sealed partial class EngineHost : IDisposable
                 return State();
             case "confirmImport":
                 return ConfirmImport(payload);
+            case "startRecording":
+                return StartRecording(payload);
+            case "stopRecording":
+                return StopRecording();
+            case "testMacro":
+                return TestMacro(payload);
+            case "stopMacros":
+                StopMacros();
+                return null;
             case "getLicence":
                 EvaluateLicence();
                 return LicenceJson();
@@ -221,6 +245,8 @@ public sealed partial class EngineHost : IDisposable
         SettingsStore.Save(_settingsPath, next);
         _settings = next;
         if (startWithWindows) _shell.ApplyStartWithWindows(next.StartWithWindows);
+        ApplyInputSettings();
+        SettingsApplied?.Invoke();
     }
 
     private void TrySaveSettings()
@@ -235,10 +261,10 @@ public sealed partial class EngineHost : IDisposable
         }
     }
 
-    /// <summary>Le profil actif a pu changer : le défaut quand l'actif a disparu.</summary>
+    /// <summary>Les profils ont changé : le profil actif et ses liaisons sont repris.</summary>
     private void Changed()
     {
-        if (!_profiles.Contains(_activeProfile)) _activeProfile = _profiles.Default.Id;
+        PickProfile();
         Post("state", StateEvent());
     }
 
@@ -257,8 +283,8 @@ public sealed partial class EngineHost : IDisposable
     private JsonObject State()
     {
         var state = StateEvent();
-        state["foregroundExe"] = "";
-        state["pads"] = new JsonArray();
+        state["foregroundExe"] = _foregroundExe;
+        state["pads"] = PadsJson();
         state["conversion"] = new JsonArray((English ? _profiles.ConversionMessagesEn : _profiles.ConversionMessages)
             .Select(m => (JsonNode)m).ToArray());
         state["loadErrors"] = new JsonArray(_loadErrors.Select(m => (JsonNode)m).ToArray());
@@ -274,14 +300,6 @@ public sealed partial class EngineHost : IDisposable
 
     private void Post(string type, JsonNode payload) => EventPosted?.Invoke(type, payload);
 
-    /// <summary>Un jeu lié à un profil est au premier plan.</summary>
-    private bool GameInForeground => false;
-
-    /// <summary>Remet au routeur la configuration due : vide quand c'est coupé ou bloqué.</summary>
-    private void ApplyRemapping()
-    {
-    }
-
     public void Dispose()
     {
         lock (_sync)
@@ -290,6 +308,7 @@ public sealed partial class EngineHost : IDisposable
             _disposed = true;
         }
         _licenceTimer?.Dispose();
+        StopRemapping();
         EngineLog.Info("Moteur arrêté");
     }
 }
