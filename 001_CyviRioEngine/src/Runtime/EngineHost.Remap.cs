@@ -198,9 +198,18 @@ public sealed partial class EngineHost : IRouterListener, IPadListener
             // Le clic qui a lancé la capture ne la termine pas.
             LeftClickFrom = Stopwatch.GetTimestamp() + CaptureRequest.LeftClickDelayTicks,
         };
+        CancelCapture();
         _router.Capture = capture;
         int code = await capture.Task.ConfigureAwait(false);
         return code < 0 ? null : InputIds.Format(code);
+    }
+
+    /// <summary>Une capture laissée en plan répond « annulée ».</summary>
+    private void CancelCapture()
+    {
+        var pending = _router.Capture;
+        _router.Capture = null;
+        pending?.TryComplete(-1);
     }
 
     private JsonNode? StartRecording(JsonObject? args)

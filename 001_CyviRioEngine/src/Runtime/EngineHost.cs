@@ -88,7 +88,7 @@ public sealed partial class EngineHost : IDisposable
         UiOpen = false;
         lock (_sync)
         {
-            _router.Capture?.TryComplete(-1);
+            CancelCapture();
             _router.Recorder = _recording = null;
             _pendingImport = null;
         }
