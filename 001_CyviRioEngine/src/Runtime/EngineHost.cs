@@ -38,7 +38,7 @@ public sealed partial class EngineHost : IDisposable
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
         {
-            // Bibliothèque illisible : le programme s'ouvre quand même, avec un profil par défaut en mémoire.
+            // Bibliothèque illisible : le programme s'ouvre quand même, sans profil ; l'erreur est dans l'état.
             EngineLog.Error("Chargement des profils", error);
             _loadErrors.Add(error.Message);
         }
