@@ -71,7 +71,12 @@ public sealed partial class EngineHost : IRouterListener, IPadListener
                 EngineLog.Warn("Hooks clavier et souris indisponibles, le remappage des touches est coupé : " + error.Message);
             }
         }
-        if (_options.EnableGamepad)
+        if (_options.EnableGamepad && !OperatingSystem.IsWindows())
+        {
+            // XInput, HID et les minuteries du poller n'existent que sous Windows.
+            EngineLog.Warn("Manettes indisponibles hors de Windows.");
+        }
+        else if (_options.EnableGamepad)
         {
             _poller.MouseHooked = () => _hooks?.MouseHookInstalled == true;
             _poller.Start();
