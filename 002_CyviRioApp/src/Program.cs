@@ -51,7 +51,6 @@ internal static class Program
                 var created = shown = new MainWindow(engine, shell, options.WebViewDataDirectory, icon);
                 created.FormClosed += (_, _) => Interlocked.CompareExchange(ref window, null, created);
                 Volatile.Write(ref window, created);
-                overlay.Follow(created);
                 created.Show();
             }
             shown.BringToFrontAndActivate();

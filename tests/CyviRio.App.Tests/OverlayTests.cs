@@ -1,12 +1,15 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using CyviRio.Engine;
 using CyviRio.Engine.Input;
 using CyviRio.Engine.Runtime;
-using Microsoft.Web.WebView2.WinForms;
 using Xunit;
+
+// Les fenêtres WinForms de Mono ne supportent pas plusieurs fils d'interface : les classes de test passent l'une après l'autre.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CyviRio.App.Tests;
 
@@ -45,26 +48,21 @@ public sealed class OverlayTests : IDisposable
     public void TheHotkeyShowsAndHidesItAndNewSettingsRestyleIt()
     {
         using var window = OverlayWindow.Attach(_engine, demo: false);
-        _engine.OnOverlayHotkey();
-        Application.DoEvents();
-        Assert.True(window.Visible && _engine.OverlayShown);
-        var frame = new InputFrame { Slot = 0, Buttons = PadSnapshot.A };
-        var pressed = Draw(window, () => _engine.ShowOnOverlay(frame, PadKind.Xbox));
-        var idle = Draw(window, () => _engine.ShowOnOverlay(new InputFrame { Slot = 0 }, PadKind.Xbox));
+        PressOverlayHotkey();
+        Assert.True(Until(() => window.Visible) && _engine.OverlayShown);
+        IPadListener poller = _engine;
+        var pressed = Draw(window, () => poller.OnInputFrame(new InputFrame { Slot = 0, Buttons = PadSnapshot.A }));
+        var idle = Draw(window, () => poller.OnInputFrame(new InputFrame { Slot = 0 }));
         Assert.NotEqual(pressed, idle);
-        Assert.NotEqual(idle, Draw(window, () => _engine.ShowOnOverlay(new InputFrame { Slot = 0 }, PadKind.PlayStation)));
 
-        using var main = new MainWindow(_engine, new WinFormsShell { Engine = _engine }, Path.Combine(_data, "WebView2"), SystemIcons.Application);
-        main.Show();
-        window.Follow(main);
+        _engine.HandleAsync("setSettings", new JsonObject { ["padStyle"] = "playstation" }).GetAwaiter().GetResult();
+        Assert.True(Until(() => Pixels(window.Frame!) != idle));
         var size = window.Size;
-        main.Controls.OfType<WebView2>().Single().CoreWebView2.RaiseWebMessage(
-            "{\"type\":\"setSettings\",\"id\":1,\"payload\":{\"overlayMode\":\"keyboardMouse\"}}");
-        Assert.True(SpinWait.SpinUntil(() => { Application.DoEvents(); return window.Size != size; }, 5000));
+        _engine.HandleAsync("setSettings", new JsonObject { ["overlayMode"] = "keyboardMouse" }).GetAwaiter().GetResult();
+        Assert.True(Until(() => window.Size != size));
 
-        _engine.OnOverlayHotkey();
-        Application.DoEvents();
-        Assert.False(window.Visible || _engine.OverlayShown);
+        PressOverlayHotkey();
+        Assert.True(Until(() => !window.Visible) && !_engine.OverlayShown);
     }
 
     [Fact]
@@ -75,6 +73,17 @@ public sealed class OverlayTests : IDisposable
         var first = Pixels(Pump(window, 300));
         Assert.NotEqual(first, Pixels(Pump(window, 300)));
     }
+
+    /// <summary>Ctrl+Alt+O, le raccourci de l'overlay par défaut, tel que le fil des hooks le remet au routeur.</summary>
+    private void PressOverlayHotkey()
+    {
+        _engine.Router.ModifierProbe = (code, _) => _engine.Router.IsDown(code);
+        foreach (var (code, up) in new[] { (0x1d, false), (0x38, false), (0x18, false), (0x18, true), (0x38, true), (0x1d, true) })
+            _engine.Router.OnKey(code, up, Stopwatch.GetTimestamp());
+    }
+
+    private static bool Until(Func<bool> condition) =>
+        SpinWait.SpinUntil(() => { Application.DoEvents(); return condition(); }, 5000);
 
     private static string Draw(OverlayWindow window, Action post)
     {

@@ -3,19 +3,21 @@ using CyviRio.Engine.Profiles;
 
 namespace CyviRio.Engine.Runtime;
 
-/// <summary>L'overlay : ses trames, son raccourci et ses options.</summary>
+/// <summary>L'overlay : ses trames et ses options.</summary>
 public sealed partial class EngineHost
 {
+    private volatile bool _overlayShown;
     private PadKind _overlayPad;
 
     /// <summary>L'overlay est affiché : les entrées sont échantillonnées pour lui comme pour le testeur de manette.</summary>
-    public bool OverlayShown { get; set; }
+    public bool OverlayShown
+    {
+        get => _overlayShown;
+        set { _overlayShown = value; Sample(); }
+    }
 
     /// <summary>Une trame pour l'overlay, tant qu'il est affiché : la manette montrée et les bits des touches.</summary>
     public event Action<PadSnapshot, ulong[]>? OverlayFrame;
-
-    /// <summary>Le raccourci de l'overlay a été pressé (fil des hooks).</summary>
-    public event Action? OverlayHotkey;
 
     /// <summary>Ce que l'overlay montre : les réglages, et la famille de la manette montrée quand le type est « auto ».</summary>
     public OverlayOptions OverlayOptions
@@ -44,15 +46,15 @@ public sealed partial class EngineHost
         }
     }
 
-    /// <summary>Une trame échantillonnée, remise à l'overlay s'il est affiché, avec la famille de sa manette.</summary>
-    internal void ShowOnOverlay(InputFrame frame, PadKind kind)
+    /// <summary>Le lecteur échantillonne tant que l'interface ou l'overlay se montre.</summary>
+    private void Sample() => _poller.UiOpen = _uiOpen || _overlayShown;
+
+    /// <summary>Une trame échantillonnée, remise à l'overlay s'il est affiché avec la famille de sa manette.</summary>
+    private void ShowOnOverlay(InputFrame frame)
     {
-        if (!OverlayShown) return;
-        _overlayPad = kind;
+        if (!_overlayShown) return;
+        if (frame.Slot >= 0) _overlayPad = _poller.GetPads()[frame.Slot].Kind;
         OverlayFrame?.Invoke(new PadSnapshot(frame.Slot >= 0, frame.Buttons, frame.Lt, frame.Rt, frame.Lx, frame.Ly, frame.Rx, frame.Ry),
             frame.Keys);
     }
-
-    /// <summary>Le raccourci de l'overlay, tel que le routeur l'annonce.</summary>
-    internal void OnOverlayHotkey() => OverlayHotkey?.Invoke();
 }

@@ -177,6 +177,7 @@ public sealed partial class EngineHost : IRouterListener, IPadListener
 
     void IPadListener.OnInputFrame(InputFrame frame)
     {
+        ShowOnOverlay(frame);
         if (!UiOpen) return;
         var keys = new JsonArray();
         for (int code = 0; code < InputIds.CodeCount; code++)

@@ -58,12 +58,14 @@ public sealed partial class EngineHost : IDisposable
 
     private bool English => Language == "en";
 
-    /// <summary>La fenêtre montre l'interface ; l'échantillonnage des entrées n'a lieu qu'alors.</summary>
+    /// <summary>La fenêtre montre l'interface ; l'échantillonnage des entrées n'a lieu qu'alors (ou pour l'overlay).</summary>
     public bool UiOpen
     {
-        get => _poller.UiOpen;
-        set => _poller.UiOpen = value;
+        get => _uiOpen;
+        set { _uiOpen = value; Sample(); }
     }
+
+    private volatile bool _uiOpen;
 
     /// <summary>Un évènement pour la page : (type, payload). Peut partir de n'importe quel fil.</summary>
     public event Action<string, JsonNode>? EventPosted;
