@@ -360,7 +360,7 @@ internal sealed class AutoUpdater : IDisposable
 		if (marker is null) return;
 		if (string.Equals(marker.Version, AppInfo.Version, StringComparison.Ordinal))
 		{
-			if (UpdateRestart.HasFlag(Environment.GetCommandLineArgs(), "--after-update"))
+			if (UpdateRestart.HasFlag(Environment.GetCommandLineArgs(), UpdateRestart.AfterUpdateFlag))
 				EngineLog.Info("Redémarré après la mise à jour " + marker.From + " → " + marker.Version);
 		}
 		else

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using CyviRio.App.Interface;
 using CyviRio.Engine;
 using CyviRio.Engine.Runtime;
 
@@ -113,8 +114,8 @@ internal static class UpdateRestart
         var options = AppOptions.Parse(args);
         var dataDirectory = options.DataDirectory ?? EngineOptions.DefaultDataDirectory();
         EngineLog.Configure(Path.Combine(dataDirectory, "logs"));
-        var marker = UpdateMarker.Read(Path.Combine(dataDirectory, "update-done.json"));
-        return ResumeUpdateTrial(files, "1.2.0", args, marker?.From);
+        var marker = UpdateMarker.Read(Path.Combine(dataDirectory, AutoUpdater.MarkerFileName));
+        return ResumeUpdateTrial(files, AppInfo.Version, args, marker?.From);
     }
 
     /// <summary>
