@@ -1,3 +1,4 @@
+using CyviRio.App.Updates;
 using CyviRio.Engine;
 using CyviRio.Engine.Runtime;
 
@@ -12,8 +13,8 @@ internal static class Program
     private static void Main(string[] args)
     {
         var options = AppOptions.Parse(args);
-        // L'issue des mises à jour passera par UpdateRestart.OpenSingleInstance.
-        using var instance = new SingleInstance(options.InstanceKey);
+        // Avant tout le reste : l'essai d'une mise à jour reprend, ou l'ancienne version revient.
+        using var instance = UpdateRestart.OpenSingleInstance(options.InstanceKey, args);
         if (!instance.IsFirst)
         {
             // Déjà lancé : la première instance se montre, ou quitte avec --quit.
@@ -25,6 +26,7 @@ internal static class Program
 
         var dataDirectory = options.DataDirectory ?? EngineOptions.DefaultDataDirectory();
         EngineLog.Configure(Path.Combine(dataDirectory, "logs"));
+        ExtractionCleanup.Run(dryRun: options.DataDirectory is not null);
 
 #if NET
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
@@ -41,6 +43,11 @@ internal static class Program
         using var icon = LoadIcon();
         MainWindow? window = null;
         engine.EventPosted += (type, payload) => Volatile.Read(ref window)?.PostEvent(type, payload);
+        // Appelés depuis le pool de threads : l'arrêt repasse par le fil de l'interface.
+        var ui = SynchronizationContext.Current!;
+        using var updater = new AutoUpdater(engine, () => Volatile.Read(ref window) is not null,
+            () => ui.Post(_ => Application.Exit(), null));
+        updater.Start();
 
         void ShowWindow()   // recréée si elle a été fermée
         {
@@ -49,7 +56,9 @@ internal static class Program
             {
                 var created = shown = new MainWindow(engine, shell, options.WebViewDataDirectory, icon);
                 created.FormClosed += (_, _) => Interlocked.CompareExchange(ref window, null, created);
+                created.SettingsChanged += updater.SettingsChanged;
                 Volatile.Write(ref window, created);
+                updater.WindowOpened(created);
                 created.Show();
             }
             shown.BringToFrontAndActivate();

@@ -86,8 +86,8 @@ internal static class UpdateSignature
             Curve = ECCurve.NamedCurves.nistP256,
             Q = new ECPoint
             {
-                X = spki[offset..(offset + 32)],
-                Y = spki[(offset + 32)..(offset + SignatureBytes)],
+                X = spki.AsSpan(offset, 32).ToArray(),
+                Y = spki.AsSpan(offset + 32, 32).ToArray(),
             },
         };
 

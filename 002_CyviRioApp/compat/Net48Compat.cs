@@ -1,0 +1,49 @@
+// Compilé pour net48 seulement : ce que .NET Framework, Polyfill et PolySharp n'ont pas.
+using System.Security.Cryptography;
+
+namespace CyviRio.App
+{
+    internal static class Net48Compat
+    {
+        extension(StringSplitOptions)
+        {
+            public static StringSplitOptions TrimEntries => (StringSplitOptions)2;
+        }
+
+        /// <summary>Split avec TrimEntries, que .NET Framework refuse.</summary>
+        public static string[] Split(this string text, char separator, StringSplitOptions options)
+        {
+            IEnumerable<string> parts = text.Split(separator);
+            if (((int)options & 2) != 0) parts = parts.Select(p => p.Trim());
+            if ((options & StringSplitOptions.RemoveEmptyEntries) != 0) parts = parts.Where(p => p.Length > 0);
+            return parts.ToArray();
+        }
+
+        extension(Path)
+        {
+            /// <summary>Lecteur et racine (C:\…) ou chemin réseau (\\serveur\…) ; sous Mono, un chemin en /….</summary>
+            public static bool IsPathFullyQualified(string path) =>
+                path.StartsWith(@"\\", StringComparison.Ordinal)
+                || path.Length >= 3 && path[1] == ':' && (path[2] == '\\' || path[2] == '/')
+                || Path.DirectorySeparatorChar == '/' && path.StartsWith("/", StringComparison.Ordinal);
+        }
+
+        extension(ECDsa ecdsa)
+        {
+            /// <summary>.NET Framework vérifie déjà au format IEEE P1363 (r‖s) ; le format vient du moteur.</summary>
+            public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format) =>
+                ecdsa.VerifyData(data, signature, hash);
+        }
+    }
+}
+
+namespace CyviRio.App.Updates
+{
+    /// <summary>HashSet n'a pas IReadOnlySet sous .NET Framework : ce type le remplace par conversion.</summary>
+    internal sealed class IReadOnlySet<T>(HashSet<T> set)
+    {
+        public bool Contains(T item) => set.Contains(item);
+
+        public static implicit operator IReadOnlySet<T>(HashSet<T> set) => new(set);
+    }
+}
