@@ -18,6 +18,8 @@ public sealed class LicenceHostTests : IDisposable
         _keys.Dispose();
     }
 
+    private static readonly string Key = LicenceKey.Prefix + "-0000-0000-0000-0000";
+
     private static async Task<string> Status(TestHost test) => (string)(await test.Run("getLicence"))!["status"]!;
 
     [Fact]
@@ -55,7 +57,7 @@ public sealed class LicenceHostTests : IDisposable
         using var service = new HttpLicenceService(_server.BaseUrl);
         using var test = new TestHost(_keys.PublicKey, service);
 
-        var data = (await test.Run("activateLicence", new JsonObject { ["key"] = "NEBULA-0000-0000-0000-0000" }))!;
+        var data = (await test.Run("activateLicence", new JsonObject { ["key"] = Key }))!;
         Assert.Equal((kind, after), ((string)data["outcome"]!["kind"]!, (string)data["status"]!));
         Assert.Equal("/api/activer", _server.LastPath);
     }
@@ -66,7 +68,7 @@ public sealed class LicenceHostTests : IDisposable
         using var service = new HttpLicenceService(_server.BaseUrl);
         _server.Dispose();
         using var test = new TestHost(_keys.PublicKey, service);
-        var data = (await test.Run("activateLicence", new JsonObject { ["key"] = "NEBULA-0000-0000-0000-0000", ["transfer"] = true }))!;
+        var data = (await test.Run("activateLicence", new JsonObject { ["key"] = Key, ["transfer"] = true }))!;
         Assert.Equal("offline", (string)data["outcome"]!["kind"]!);
     }
 
@@ -81,7 +83,7 @@ public sealed class LicenceHostTests : IDisposable
             : (200, new JsonObject { ["status"] = verdict }.ToJsonString());
         using var service = new HttpLicenceService(_server.BaseUrl);
         using var test = new TestHost(_keys.PublicKey, service);
-        await test.Run("activateLicence", new JsonObject { ["key"] = "NEBULA-0000-0000-0000-0000" });
+        await test.Run("activateLicence", new JsonObject { ["key"] = Key });
 
         await test.Host.CheckLicenceAsync();
         var licence = (await test.Run("getLicence"))!;

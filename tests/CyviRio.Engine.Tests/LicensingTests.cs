@@ -9,12 +9,13 @@ public class LicensingTests
     private static readonly DateTime T0 = new(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
 
     [Theory]
-    [InlineData(" nebula-abcd efgh-jkmn-pqrs ", "NEBULA-ABCD-EFGH-JKMN-PQRS")]
-    [InlineData("oiLo-0000-0000-0000", "NEBULA-0110-0000-0000-0000")]
-    [InlineData("NEBULA-ABCD-EFGH-JKMN-PQRU", null)]
-    [InlineData("NEBULA-ABCD-EFGH-JKMN", null)]
+    [InlineData(" {0}-abcd efgh-jkmn-pqrs ", "{0}-ABCD-EFGH-JKMN-PQRS")]
+    [InlineData("oiLo-0000-0000-0000", "{0}-0110-0000-0000-0000")]
+    [InlineData("{0}-ABCD-EFGH-JKMN-PQRU", null)]
+    [InlineData("{0}-ABCD-EFGH-JKMN", null)]
     public void LicenceKeyNormalizes(string raw, string? expected) =>
-        Assert.Equal(expected, LicenceKey.Normalize(raw));
+        Assert.Equal(expected is null ? null : string.Format(expected, LicenceKey.Prefix),
+            LicenceKey.Normalize(string.Format(raw, LicenceKey.Prefix.ToLowerInvariant())));
 
     [Fact]
     public void TrialRunsEndsAndCatchesClockBack()

@@ -6,7 +6,7 @@ namespace CyviRio.App.Interface;
 /// </summary>
 internal static class AppInfo
 {
-    public const string Name = "Nebula";
+    public const string Name = "CyviRio";
     public const string Version = "1.2.0";
 
     // Essayée en premier, puis UpdateManifestUrl ; une adresse vide est sautée.
