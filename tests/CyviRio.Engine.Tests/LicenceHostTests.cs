@@ -42,6 +42,23 @@ public sealed class LicenceHostTests : IDisposable
         Assert.Equal("notReady", (string)outcome["kind"]!);
     }
 
+    [Fact]
+    public async Task AnEndWithTheGameInFrontAsksForTheOverlayThenBlocksOutsideIt()
+    {
+        using var test = new TestHost();
+        int requests = 0;
+        test.Host.LicenceOverlayRequested += () => requests++;
+        test.Host.OnForegroundExe("RocketLeague.exe");
+        test.Licence.UtcNow += TimeSpan.FromHours(49);
+
+        var licence = (await test.Run("getLicence"))!;
+        Assert.Equal(("ended", false, 1), ((string)licence["status"]!, (bool)licence["blocked"]!, requests));
+        Assert.True((bool)test.Last("licence")!["showOverlay"]!);
+
+        test.Host.OnForegroundExe("explorer.exe");
+        Assert.True((bool)test.Last("licence")!["blocked"]!);
+    }
+
     [Theory]
     [InlineData(200, "ok", "activated", "licensed")]
     [InlineData(409, """{"status":"active_elsewhere","machineName":"OTHER"}""", "activeElsewhere", "trial")]

@@ -15,6 +15,9 @@ public sealed partial class EngineHost
     private Timer? _licenceTimer;
     private DateTime _nextOnlineCheck;
 
+    /// <summary>La porte demande l'overlay : l'essai a pris fin, le jeu au premier plan.</summary>
+    public event Action? LicenceOverlayRequested;
+
     /// <summary>
     /// Aucune clé, aucune adresse de service n'est livrée : sans elles l'activation répond
     /// « pas prête » et l'essai court puis bloque.
@@ -71,6 +74,7 @@ public sealed partial class EngineHost
             payload["showOverlay"] = showOverlay;
             Post("licence", payload);
         }
+        if (showOverlay) LicenceOverlayRequested?.Invoke();
     }
 
     /// <summary>La porte décide du blocage ; bloqué, le remappage s'arrête.</summary>
