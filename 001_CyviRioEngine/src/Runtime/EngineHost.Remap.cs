@@ -51,6 +51,7 @@ public sealed partial class EngineHost : IRouterListener, IPadListener
         _core.Outputs.HeldByUser = _router.IsHeldByUser;
         _poller = new PadPoller(_core, _router, this);
         ApplyInputSettings();
+        PickProfile();
     }
 
     /// <summary>Les threads : le cœur, puis les hooks et les manettes quand les options les veulent.</summary>
@@ -96,7 +97,6 @@ public sealed partial class EngineHost : IRouterListener, IPadListener
         if (Hotkey.TryParse(_settings.ToggleHotkey, out var hotkey)) _router.Hotkey = hotkey;
         if (Hotkey.TryParse(_settings.OverlayHotkey, out var overlay)) _router.OverlayHotkey = overlay;
         _poller.Configure(_settings.Deadzone, _settings.TriggerThreshold, _settings.PollHz);
-        PickProfile();
     }
 
     /// <summary>

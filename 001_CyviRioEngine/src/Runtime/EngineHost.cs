@@ -243,11 +243,13 @@ public sealed partial class EngineHost : IDisposable
     /// <summary>Enregistre de nouveaux réglages et les applique aux parties qui en dépendent.</summary>
     private void ApplySettings(SettingsModel next)
     {
-        bool startWithWindows = next.StartWithWindows != _settings.StartWithWindows;
+        var before = _settings;
         SettingsStore.Save(_settingsPath, next);
         _settings = next;
-        if (startWithWindows) _shell.ApplyStartWithWindows(next.StartWithWindows);
+        if (next.StartWithWindows != before.StartWithWindows) _shell.ApplyStartWithWindows(next.StartWithWindows);
         ApplyInputSettings();
+        // Les liaisons ne sont rebâties (et les sorties tenues relâchées) que si le choix du profil change.
+        if (next.OnlyInLinkedGame != before.OnlyInLinkedGame) PickProfile();
         SettingsApplied?.Invoke();
     }
 
