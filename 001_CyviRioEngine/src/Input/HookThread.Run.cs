@@ -36,6 +36,8 @@ internal sealed partial class HookThread
             _refreshTimer = Win32.SetTimer(0, 0, RefreshPeriodMs, 0);
             _foregroundTimer = Win32.SetTimer(0, 0, ForegroundCheckMs, 0);
             _ready.Set();
+            // Start a renoncé (délai dépassé) : la place n'est plus à ce fil.
+            if (Volatile.Read(ref s_current) != this) return;
 
             // GetMessageW rend 0 sur WM_QUIT et -1 sur erreur : les deux finissent la boucle.
             while (Win32.GetMessageW(&msg, 0, 0, 0) > 0)

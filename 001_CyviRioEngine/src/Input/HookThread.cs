@@ -73,7 +73,12 @@ internal sealed partial class HookThread : IDisposable
 
         _thread.Start();
         if (!_ready.Wait(TimeSpan.FromSeconds(5)))
+        {
+            // The late thread gives the slot back and quits, before or after reaching its loop.
+            Interlocked.CompareExchange(ref s_current, null, this);
+            if (_threadId != 0) Win32.PostThreadMessageW(_threadId, Win32.WM_QUIT, 0, 0);
             throw new TimeoutException("Le fil des hooks n'a pas démarré.");
+        }
         if (_startError != null)
         {
             // On a failed start the slot is released so a later engine can claim it.

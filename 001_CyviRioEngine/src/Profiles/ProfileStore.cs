@@ -247,11 +247,11 @@ internal sealed class ProfileStore
                 // When the backup fails, pending profiles leave memory and count as load errors
                 // while their files stay untouched. If none remain, Load still creates a default
                 // beside them.
-                foreach (var (p, _, _) in pending)
+                foreach (var (p, file, _) in pending)
                 {
                     _profiles.Remove(p.Id);
                     _revisions.Remove(p.Id);
-                    LoadErrors.Add(p.Id + ".json");
+                    LoadErrors.Add(Path.GetFileName(file));
                 }
                 ConversionMessages.Add("Conversion des macros repoussée : la copie de sauvegarde des profils a échoué.");
                 ConversionMessagesEn.Add("Macro conversion postponed: the profile backup copy failed.");
@@ -377,8 +377,12 @@ internal sealed class ProfileStore
         if (!ProfileSanitizer.IsValidId(profile.Id)) profile.Id = NewProfileId();
         profile.FormatVersion = 3;
         // Any conversion still pending is finished first, so the library is on disk before this
-        // profile or any other is written without its macros.
+        // profile or any other is written without its macros. While macros.json cannot be written,
+        // a pending profile that this save would rewrite (itself, or the default it replaces)
+        // keeps its file, and the library's error is raised.
         FlushUnconverted();
+        if (_profiles.Values.Any(o => _unconverted.Contains(o.Id) && (o.Id == profile.Id || profile.IsDefault && o.IsDefault)))
+            _library.Save();
         // Only the light fields are kept. Games and Bindings are the caller's lists, assigned by
         // reference, so the stored profile and the caller share them.
         var p = new ProfileModel
@@ -570,12 +574,13 @@ internal sealed class ProfileStore
     {
         ProfileModel? keep = null;
         // All() sorts defaults first and then by name, so the first default by name is kept and
-        // the others are cleared and rewritten.
+        // the others are cleared and rewritten. A profile still pending conversion is rewritten
+        // only by FlushUnconverted, once macros.json is on disk, so its file keeps its macros.
         foreach (var p in All())
         {
             if (!p.IsDefault) continue;
             if (keep == null) keep = p;
-            else { p.IsDefault = false; WriteFile(p); Bump(p.Id); }
+            else { p.IsDefault = false; if (!_unconverted.Contains(p.Id)) WriteFile(p); Bump(p.Id); }
         }
         if (keep == null && _profiles.Count > 0)
         {
@@ -583,7 +588,7 @@ internal sealed class ProfileStore
             // first by name.
             var p = Get("default") ?? All()[0];
             p.IsDefault = true;
-            WriteFile(p);
+            if (!_unconverted.Contains(p.Id)) WriteFile(p);
             Bump(p.Id);
         }
     }
