@@ -59,7 +59,7 @@ public class CoreTests
         Assert.Equal("+key:11@30 -mouse:Right@30 -key:11@35 +mouse:Right@35 -mouse:Right@60", rig.Take());
 
         // Tenu par l'utilisateur lui-même (clic droit non lié, passé au système).
-        rig.Router.OnMouseButton(1, true, rig.T + 70 * Ms);
+        rig.Router.OnMouseButton(InputIds.MouseRight, true, rig.T + 70 * Ms);
         rig.Key(B, true, 70);
         rig.At(80);
         Assert.Equal("+key:11@70 -mouse:Right@70 +mouse:Right@80", rig.Take());

@@ -109,8 +109,7 @@ public class InputTests
         rig.Core.Advance(At(20));
         Assert.Equal("-key:1e", rig.Take());
 
-        var capture = new CaptureRequest(false, true, false);
-        rig.Router.Capture = capture;
+        rig.Router.Capture = new CaptureRequest(false, true, false);
         poller.InjectForTest(0, 1u << 0, At(30));
         rig.Core.Advance(At(30));
         Assert.Equal(("", InputIds.PadBase), (rig.Take(), rig.Captured));
@@ -134,7 +133,7 @@ public class InputTests
         key.flags = 0x80; // relâchement
         Assert.True(HookThread.RouteKey(rig.Router, &key));
 
-        var mouse = new Win32.MSLLHOOKSTRUCT { mouseData = 2 << 16 };
+        var mouse = new Win32.MSLLHOOKSTRUCT { mouseData = Win32.XBUTTON2 << 16 };
         Assert.True(HookThread.RouteMouse(rig.Router, Win32.WM_XBUTTONDOWN, &mouse));
         Assert.True(rig.Router.IsDown(InputIds.Xbutton2));
         Assert.False(HookThread.RouteMouse(rig.Router, 0x20A, &mouse)); // WM_MOUSEWHEEL
