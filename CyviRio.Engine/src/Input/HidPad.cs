@@ -12,10 +12,10 @@ namespace CyviRio.Engine.Input;
 /// </summary>
 internal sealed unsafe class HidPad
 {
+    private const int MaxReportsPerPoll = 32;
     /// <summary>
     /// ProductChars sets the size of the stack buffer that ReadProduct uses.
     /// </summary>
-    private const int MaxReportsPerPoll = 32;
     private const int ProductChars = 127;
 
     private readonly int _reportLength;

@@ -1,4 +1,5 @@
 using System;
+using CyviRio.Engine.Native;
 
 namespace CyviRio.Engine.Input;
 
@@ -16,7 +17,7 @@ internal static class HidPadCatalog
     /// Generic Desktop page, usages joystick (4), gamepad (5) and multi-axis controller (8).
     /// </summary>
     public static bool IsGameControllerUsage(ushort usagePage, ushort usage) =>
-        usagePage is 1 && usage is 4 or 5 or 8;
+        usagePage is Hid.UsagePage.Generic && usage is 4 or 5 or 8;
 
     /// <summary>
     /// "IG_" in the path marks XInput devices; Identify excludes them.

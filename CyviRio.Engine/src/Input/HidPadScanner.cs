@@ -124,7 +124,7 @@ internal sealed partial class HidPadScanner : IDisposable
         int delay = _notification != 0 ? PeriodicMs : PeriodicWithoutNoticeMs;
         long now = Environment.TickCount64;
         foreach (var e in _known.Values)
-            if (e.Model != default(HidModel) && e.RetryAt > now)
+            if (e.Model != HidModel.None && e.RetryAt > now)
                 delay = (int)Math.Clamp(e.RetryAt - now, 500, delay);
         int index = WaitHandle.WaitAny(_waits, delay);
         if (index == 0)
@@ -196,7 +196,7 @@ internal sealed partial class HidPadScanner : IDisposable
             // is never opened.
             if (!entry.Probed)
                 Probe(path, entry);
-            if (entry.Model != default(HidModel) && !_active.ContainsKey(path) && now >= entry.RetryAt)
+            if (entry.Model != HidModel.None && !_active.ContainsKey(path) && now >= entry.RetryAt)
                 TryOpen(path, entry, now);
         }
 
@@ -282,13 +282,13 @@ internal sealed partial class HidPadScanner : IDisposable
         if (HidPadCatalog.IsXInputPath(path))
         {
             PadModels.TryParseIds(path, out ushort xVendor, out ushort xProduct);
-            return (true, default(HidModel), xVendor, xProduct);
+            return (true, HidModel.None, xVendor, xProduct);
         }
         nint handle;
         fixed (char* p = path)
             handle = CreateFileW(p, 0u, 3u, 0, 3u, 0u, 0);
         if (handle == InvalidHandle || handle == 0)
-            return (false, default(HidModel), 0, 0);
+            return (false, HidModel.None, 0, 0);
         try
         {
             var attributes = new Attributes
@@ -296,16 +296,16 @@ internal sealed partial class HidPadScanner : IDisposable
                 Size = (uint)sizeof(Attributes),
             };
             if (HidD_GetAttributes(handle, &attributes) == 0)
-                return (true, default(HidModel), 0, 0);
+                return (true, HidModel.None, 0, 0);
             nint preparsed;
             if (HidD_GetPreparsedData(handle, &preparsed) == 0)
-                return (true, default(HidModel), attributes.VendorId, attributes.ProductId);
+                return (true, HidModel.None, attributes.VendorId, attributes.ProductId);
             Caps caps;
             var status = HidP_GetCaps(preparsed, &caps);
             // The preparsed data is freed before the status check, so it is freed on every path.
             HidD_FreePreparsedData(preparsed);
             if (status != 0x00110000)
-                return (true, default(HidModel), attributes.VendorId, attributes.ProductId);
+                return (true, HidModel.None, attributes.VendorId, attributes.ProductId);
             var model = HidPadCatalog.Identify(path, attributes.VendorId, attributes.ProductId,
                 caps.UsagePage, caps.Usage);
             return (true, model, attributes.VendorId, attributes.ProductId);
@@ -326,7 +326,7 @@ internal sealed partial class HidPadScanner : IDisposable
         entry.Product = product;
         entry.XInput = HidPadCatalog.IsXInputPath(path);
         // Only XInput interfaces and identified models are logged, once per probe.
-        if (probed && (entry.XInput || model != default(HidModel)))
+        if (probed && (entry.XInput || model != HidModel.None))
             LogModel(vendor, product, entry.XInput);
     }
 
@@ -351,8 +351,7 @@ internal sealed partial class HidPadScanner : IDisposable
 
     private void TryOpen(string path, Entry entry, long now)
     {
-        int error;
-        var pad = HidPad.Open(path, entry.Model, entry.Vendor, entry.Product, out error);
+        var pad = HidPad.Open(path, entry.Model, entry.Vendor, entry.Product, out int error);
         if (pad == null)
         {
             entry.Failures++;

@@ -1,3 +1,5 @@
+using CyviRio.Engine.Native;
+
 namespace CyviRio.Engine.Input;
 
 /// <summary>
@@ -27,14 +29,14 @@ internal static class PadAxis
     /// <summary>Turns an 8-way hat (0 = up, clockwise, anything else = none) into D-pad buttons.</summary>
     public static ushort Hat(int value) => value switch
     {
-        0 => 0x1,       // up
-        1 => 0x1 | 0x8, // up, right
-        2 => 0x8,       // right
-        3 => 0x2 | 0x8, // down, right
-        4 => 0x2,       // down
-        5 => 0x2 | 0x4, // down, left
-        6 => 0x4,       // left
-        7 => 0x1 | 0x4, // up, left
+        0 => XInput.DPadUp,
+        1 => XInput.DPadUp | XInput.DPadRight,
+        2 => XInput.DPadRight,
+        3 => XInput.DPadDown | XInput.DPadRight,
+        4 => XInput.DPadDown,
+        5 => XInput.DPadDown | XInput.DPadLeft,
+        6 => XInput.DPadLeft,
+        7 => XInput.DPadUp | XInput.DPadLeft,
         _ => 0,
     };
 }

@@ -1,5 +1,3 @@
-using CyviRio.Engine.Native;
-
 namespace CyviRio.Engine.Input;
 
 /// <summary>Modèle HID reconnu ; None = pas encore identifié.</summary>
@@ -13,26 +11,6 @@ internal enum ReportResult { Ignored, State, Absent }
 
 /// <summary>Issue d'une lecture des rapports en attente.</summary>
 internal enum HidPollResult { Idle, Data, Failed }
-
-/// <summary>Les boutons XInput, sous les bits de <see cref="XInput"/>.</summary>
-internal enum XInputButton : ushort
-{
-    DPadUp = XInput.DPadUp,
-    DPadDown = XInput.DPadDown,
-    DPadLeft = XInput.DPadLeft,
-    DPadRight = XInput.DPadRight,
-    Start = XInput.Start,
-    Back = XInput.Back,
-    LeftThumb = XInput.LeftThumb,
-    RightThumb = XInput.RightThumb,
-    LeftShoulder = XInput.LeftShoulder,
-    RightShoulder = XInput.RightShoulder,
-    Guide = XInput.Guide,
-    A = XInput.A,
-    B = XInput.B,
-    X = XInput.X,
-    Y = XInput.Y,
-}
 
 /// <summary>Valeurs brutes des axes et du chapeau d'une manette HID générique.</summary>
 internal struct GenericValues

@@ -10,8 +10,8 @@ namespace CyviRio.Engine.Input;
 internal static class PadModels
 {
     /// <summary>
-    /// These constants name the vendors in IdentifyBrand; Identify matches Microsoft, Sony, Razer
-    /// and GameSir by their case labels before any of them is consulted.
+    /// These constants name the vendors in Identify and IdentifyBrand; Identify matches Microsoft,
+    /// Sony, Razer and GameSir before IdentifyBrand is consulted.
     /// </summary>
     public const ushort RazerVendor = 0x1532;
     public const ushort GameSirVendor = 0x3537, GameSirVendorOld = 0x2F24;
@@ -72,7 +72,7 @@ internal static class PadModels
         {
             // None of these rows is Branded, so PadNaming.Name uses the table's text only for rows
             // with extras, the Elite pads; the rest fall back to the reported model.
-            case 0x045E:    // Microsoft
+            case HidPadCatalog.MicrosoftVendor:
                 switch (product)
                 {
                     case 0x02E3: return new("Xbox Elite", Elite);
@@ -96,7 +96,7 @@ internal static class PadModels
                         return Mentions(name, "Elite") ? new("Xbox Elite", Elite, Exact: false) : null;
                 }
 
-            case 0x054C:    // Sony
+            case HidPadCatalog.SonyVendor:
                 switch (product)
                 {
                     case 0x0DF2: return new("DualSense Edge", new(2, 0));
@@ -109,7 +109,7 @@ internal static class PadModels
 
             // ---- third-party pads ------------------------------------------------
 
-            case 0x1532:    // Razer
+            case RazerVendor:
                 switch (product)
                 {
                     case 0x0A00: return Model("Razer Wolverine Ultimate");
@@ -124,8 +124,8 @@ internal static class PadModels
                     default: return RazerByName(name);
                 }
 
-            case 0x2F24:    // GameSir's older VID — same pads
-            case 0x3537:
+            case GameSirVendorOld:    // same pads
+            case GameSirVendor:
                 // Exact ids are checked only under the newer vendor; a pad on the older one is
                 // matched by name alone.
                 if (vendor == GameSirVendor && product == 0x109C)

@@ -124,8 +124,7 @@ internal sealed partial class PadPoller : IDisposable
         _threshold = int.Clamp(triggerThreshold, 0, 255);
 
         // Only 250, 500 and 1000 are taken; anything else, say 800, runs at 1000.
-        var fast = pollHz is 250 or 500 or 1000 ? pollHz : 1000;
-        _fastHz = fast;
+        _fastHz = pollHz is 250 or 500 or 1000 ? pollHz : 1000;
     }
 
     public void Start()
@@ -211,7 +210,7 @@ internal sealed partial class PadPoller : IDisposable
                 XInputAvailable = XInput.Initialize();
                 // Warned once, on the first attempt only, rather than on every retry.
                 if (!XInputAvailable && failures == 0)
-                    global::CyviRio.Engine.Runtime.EngineLog.Warn("XInput introuvable : manettes Xbox indisponibles.");
+                    EngineLog.Warn("XInput introuvable : manettes Xbox indisponibles.");
 
                 if (_readHid)
                 {
@@ -234,7 +233,7 @@ internal sealed partial class PadPoller : IDisposable
             catch (Exception ex)
             {
                 failures++;
-                global::CyviRio.Engine.Runtime.EngineLog.Error($"Fil manette en panne ({failures}e fois de suite)", ex);
+                EngineLog.Error($"Fil manette en panne ({failures}e fois de suite)", ex);
                 RecoverFromFailure(ex, Stopwatch.GetTimestamp());
             }
             finally
@@ -248,7 +247,7 @@ internal sealed partial class PadPoller : IDisposable
             // longest pause taken is 250 × 19 = 4750 ms.
             if (failures >= MaxFailures)
             {
-                global::CyviRio.Engine.Runtime.EngineLog.Warn("Fil manette arrêté : trop de pannes de suite.");
+                EngineLog.Warn("Fil manette arrêté : trop de pannes de suite.");
                 return;
             }
 
@@ -285,7 +284,7 @@ internal sealed partial class PadPoller : IDisposable
         }
         catch (Exception ex)
         {
-            global::CyviRio.Engine.Runtime.EngineLog.Error("Signalement de la panne du fil manette", ex);
+            EngineLog.Error("Signalement de la panne du fil manette", ex);
         }
     }
 
@@ -293,7 +292,7 @@ internal sealed partial class PadPoller : IDisposable
     private void ReleasePosted(long now)
     {
         // Bits 0 to 24 are every input ComputeBits produces; each maps to InputSource.Pad + bit.
-        for (var bit = 0; bit < 25; bit++)
+        for (var bit = 0; bit < InputIds.PadCount; bit++)
             if ((_posted & (1 << bit)) != 0)
                 _core.Post(new CoreCommand(CoreCommandKind.Release, (int)InputSource.Pad + bit, now));
 
@@ -388,15 +387,15 @@ internal sealed partial class PadPoller : IDisposable
 
             // At the configured rate while a connected pad has bindings, otherwise at 60Hz. Deadlines accrue from
             // their own due instant, so consecutive passes land as far apart as the interval.
-            var due = AnyConnected() && _router.Snapshot.HasPadBindings;
+            var fast = AnyConnected() && _router.Snapshot.HasPadBindings;
             // With a 10 MHz Stopwatch, 1000Hz gives 10,000 ticks per pass and 60Hz gives 166,666.
-            var fastInterval = frequency / (due ? _fastHz : 60);
+            var interval = frequency / (fast ? _fastHz : 60);
 
-            nextPoll += fastInterval;
+            nextPoll += interval;
             now = Stopwatch.GetTimestamp();
             // Once more than one interval behind, the deadline restarts from now. Without this, a
             // 50 ms stall at 1000Hz would be followed by about 50 passes back to back.
-            if (nextPoll < now - fastInterval) // Don't bank time after stalls.
+            if (nextPoll < now - interval) // Don't bank time after stalls.
                 nextPoll = now;
 
             if (nextPoll > now)
@@ -429,7 +428,6 @@ internal sealed partial class PadPoller : IDisposable
             var attempts = XInputSlots;
             while (!_stop)
             {
-                const int GetStateErrorSuccess = 0;
                 // Known slots are skipped without using up an attempt. The loop ends once the
                 // attempts are spent.
                 for (var i = 0; i < XInputSlots && attempts > 0; i++)
@@ -444,7 +442,7 @@ internal sealed partial class PadPoller : IDisposable
                     XInput.State ignored;
                     // Only success marks an arrival. The state read here is discarded, and the
                     // loop reads the slot itself.
-                    if (XInput.GetState((uint)slot, &ignored) == GetStateErrorSuccess)
+                    if (XInput.GetState((uint)slot, &ignored) == XInput.ErrorSuccess)
                     {
                         // The battery is written before the arrival bit is set, so the loop finds
                         // it when it takes the bit.
@@ -620,13 +618,12 @@ internal sealed partial class PadPoller : IDisposable
         }
     }
 
-    internal static uint ComputeBits(in XInput.Gamepad g, uint previous,
+    internal static uint ComputeBits(in XInput.Gamepad pad, uint previous,
         int deadzone, int threshold)
     {
         // Bits 0 to 14 are buttons, 15 and 16 the triggers, and 17 to 24 the stick directions:
         // left stick up, down, left, right, then the right stick in the same order.
         var bits = 0u;
-        var pad = g;
         var buttons = pad.Buttons;
         if ((buttons & XInput.A) != 0)
             bits |= 1u << 0;
@@ -710,7 +707,7 @@ internal sealed partial class PadPoller : IDisposable
 
         // One configuration snapshot serves every edge of this pass.
         var config = _router.Snapshot;
-        for (var bit = 0; bit < 25; bit++)
+        for (var bit = 0; bit < InputIds.PadCount; bit++)
         {
             var mask = 1u << bit;
             if ((edges & mask) == 0)

@@ -39,7 +39,7 @@ internal static class PlayStationReports
         var id = report[0];
         if (id == 0x01)
         {
-            // Bit 4 of byte 31 is the adapter's flag that no pad is attached.
+            // Bit 0x04 of byte 31 is the adapter's flag that no pad is attached.
             if (adapter && report.Length > 31 && (report[31] & 4) != 0)
                 return ReportResult.Absent;
 
@@ -53,10 +53,10 @@ internal static class PlayStationReports
         {
             // A Bluetooth report needs all 78 bytes and the high bit of byte 1 set, or it is
             // ignored. Only 0x11 goes through the CRC check.
-            if (report.Length < 78 || (report[1] & 0x80) == 0)
+            if (report.Length < PlayStationCrc.ReportLength || (report[1] & 0x80) == 0)
                 return ReportResult.Ignored;
 
-            if (id == 0x11 && !crc.Accept(report.Slice(0, 78)))
+            if (id == 0x11 && !crc.Accept(report.Slice(0, PlayStationCrc.ReportLength)))
                 return ReportResult.Ignored;
 
             pad = FromDualShock4Layout(report, 3);
@@ -95,7 +95,7 @@ internal static class PlayStationReports
 
         if (id == 0x31)
         {
-            if (report.Length < 78 || !crc.Accept(report.Slice(0, 78)))
+            if (report.Length < PlayStationCrc.ReportLength || !crc.Accept(report.Slice(0, PlayStationCrc.ReportLength)))
                 return ReportResult.Ignored;
 
             // Offset 2, so the fields sit one byte later than in the USB 0x01 report.

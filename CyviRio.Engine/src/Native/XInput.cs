@@ -9,10 +9,10 @@ namespace CyviRio.Engine.Native;
 /// </summary>
 internal static class XInput
 {
+    public const uint ErrorSuccess = 0;
     /// <summary>
     /// Returned by the state query when no pad occupies the requested slot.
     /// </summary>
-    public const uint ErrorSuccess = 0;
     public const uint ErrorDeviceNotConnected = 1167;
 
     public const ushort DPadUp = 0x0001;
@@ -82,11 +82,11 @@ internal static class XInput
                 // Ordinal 100 also reports the Guide button; the named export is the fallback.
                 nint ordinal = Win32.GetProcAddress(library, 100);
                 nint name = NativeLibrary.TryGetExport(library, "XInputGetState", out nint found) ? found : 0;
-                nint stateInfo = ordinal != 0 ? ordinal : name;
+                nint stateExport = ordinal != 0 ? ordinal : name;
                 // A DLL that has neither export is skipped and the next name is tried.
-                if (stateInfo == 0) { continue; }
+                if (stateExport == 0) { continue; }
 
-                _getState = (delegate* unmanaged[Stdcall]<uint, State*, uint>)stateInfo;
+                _getState = (delegate* unmanaged[Stdcall]<uint, State*, uint>)stateExport;
                 HasGuide = ordinal != 0;
 
                 // The battery export is optional; without it _getBattery stays null and HasBattery
