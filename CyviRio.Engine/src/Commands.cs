@@ -1,6 +1,3 @@
-using System.IO;
-using CyviRio.Engine.Profiles;
-
 namespace CyviRio.Engine;
 
 /// <summary>

@@ -17,11 +17,11 @@ public sealed record OverlayOptions(
 {
     /// <summary>Les valeurs d'origine, pour la première trame avant qu'un réglage ne circule.</summary>
     public static readonly OverlayOptions Default = new(
-        Mode: "pad",
+        Mode: SettingsStore.OverlayModeDefault,
         X: SettingsStore.OverlayPositionDefault.X,
         Y: SettingsStore.OverlayPositionDefault.Y,
-        Size: 100,
-        Opacity: 70,
+        Size: SettingsStore.OverlaySizeDefault,
+        Opacity: SettingsStore.OverlayOpacityDefault,
         Accent: "#8B5CF6",
         Deadzone: 7849,
         English: false);
@@ -43,18 +43,18 @@ public sealed record OverlayOptions(
 
     public bool SimplePad => Mode == "padSimple";
 
-    public string Stick { get; init; } = "left";
+    public string Stick { get; init; } = SettingsStore.OverlayStickDefault;
 
     public bool RightStick => Stick == "right";
 
-    public string SimpleSticks { get; init; } = "both";
+    public string SimpleSticks { get; init; } = SettingsStore.OverlaySimpleSticksDefault;
 
     /// <summary>
     /// Anything but "left", including "both", shows the right stick.
     /// </summary>
     public bool SimpleRightStick => SimpleSticks != "left";
 
-    public string Style { get; init; } = "sober";
+    public string Style { get; init; } = SettingsStore.OverlayStyleDefault;
 
     /// <summary>
     /// A Style other than these three, such as "sober", leaves every style flag false.
@@ -67,9 +67,9 @@ public sealed record OverlayOptions(
 
     public bool KeyboardMouse => Mode == "keyboardMouse";
 
-    public double StickDeadzone { get; init; } = 0.1;
+    public double StickDeadzone { get; init; } = SettingsStore.OverlayDeadzoneDefault;
 
-    public double DodgeDeadzone { get; init; } = 0.5;
+    public double DodgeDeadzone { get; init; } = SettingsStore.OverlayDodgeDeadzoneDefault;
 
     public bool Advanced { get; init; }
 

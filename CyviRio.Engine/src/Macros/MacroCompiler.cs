@@ -32,7 +32,7 @@ internal static class MacroCompiler
             int trackIndex = trackCodes.Count;
             trackCodes.Add(output);
 
-            var spans = new List<(int A, int B)>();
+            var spans = new List<(int Start, int End)>();
             foreach (SegmentModel segment in track.Segments ?? [])
             {
                 if (segment == null)
@@ -43,14 +43,14 @@ internal static class MacroCompiler
                 // Segments are clamped to 0..600000 ms. Those left empty after clamping are
                 // dropped.
                 int start = Math.Max(0, segment.Start);
-                int end = Math.Min(600_000, segment.End);
+                int end = Math.Min(ProfileSanitizer.MaxMs, segment.End);
                 if (end > start)
                 {
                     spans.Add((start, end));
                 }
             }
             // Sorting by start, then end, is what lets the merge below work in a single pass.
-            spans.Sort((x, y) => x.A != y.A ? x.A.CompareTo(y.A) : x.B.CompareTo(y.B));
+            spans.Sort((x, y) => x.Start != y.Start ? x.Start.CompareTo(y.Start) : x.End.CompareTo(y.End));
 
             // Wheel tracks emit presses only. Their segments are not merged: each segment start
             // becomes its own event.
@@ -67,14 +67,14 @@ internal static class MacroCompiler
             int index = 0;
             while (index < spans.Count)
             {
-                int runStart = spans[index].A;
-                int runEnd = spans[index].B;
+                int runStart = spans[index].Start;
+                int runEnd = spans[index].End;
                 index++;
                 // The test is strict, so touching spans stay separate. (0,100) and (100,200) give
                 // a release and a press at 100, while (0,100) and (50,300) merge into 0..300.
-                while (index < spans.Count && spans[index].A < runEnd)
+                while (index < spans.Count && spans[index].Start < runEnd)
                 {
-                    runEnd = Math.Max(runEnd, spans[index].B);
+                    runEnd = Math.Max(runEnd, spans[index].End);
                     index++;
                 }
 

@@ -45,7 +45,7 @@ internal sealed class ProfileFileModel
     public bool KeysEverywhere { get; set; }
     public List<string> Games { get; set; } = [];
     public List<BindingModel> Bindings { get; set; } = [];
-    public int FormatVersion { get; set; } = 3;
+    public int FormatVersion { get; set; } = ProfileModel.CurrentFormat;
 }
 
 /// <summary>Le modèle de <c>macros.json</c>.</summary>

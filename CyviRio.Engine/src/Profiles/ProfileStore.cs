@@ -375,7 +375,7 @@ internal sealed class ProfileStore
     public void Save(ProfileModel profile)
     {
         if (!ProfileSanitizer.IsValidId(profile.Id)) profile.Id = NewProfileId();
-        profile.FormatVersion = 3;
+        profile.FormatVersion = ProfileModel.CurrentFormat;
         // Any conversion still pending is finished first, so the library is on disk before this
         // profile or any other is written without its macros. While macros.json cannot be written,
         // a pending profile that this save would rewrite (itself, or the default it replaces)
@@ -389,7 +389,7 @@ internal sealed class ProfileStore
         {
             Id = profile.Id, Name = profile.Name, Games = profile.Games,
             IsDefault = profile.IsDefault, Bindings = profile.Bindings,
-            KeysEverywhere = profile.KeysEverywhere, FormatVersion = 3
+            KeysEverywhere = profile.KeysEverywhere, FormatVersion = ProfileModel.CurrentFormat
         };
         if (p.IsDefault)
         {
@@ -605,7 +605,7 @@ internal sealed class ProfileStore
         {
             Id = p.Id, Name = p.Name, Games = p.Games, IsDefault = p.IsDefault,
             Bindings = p.Bindings, KeysEverywhere = p.KeysEverywhere,
-            FormatVersion = 3
+            FormatVersion = ProfileModel.CurrentFormat
         };
         // Every profile file is written as format 3 with no macros, combos or folders, whatever
         // the in-memory model still holds.

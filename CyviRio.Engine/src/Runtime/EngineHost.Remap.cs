@@ -24,7 +24,7 @@ public sealed partial class EngineHost : IRouterListener, IPadListener
     private string _foregroundExe = "";
     private Recorder? _recording;
     private string _recordingName = "";
-    private long _nextRunId;
+    private long _lastTestRunId;
 
     /// <summary>Le cœur, pour qui veut savoir si des macros tournent.</summary>
     internal EngineCore Core => _core;
@@ -243,7 +243,7 @@ public sealed partial class EngineHost : IRouterListener, IPadListener
     {
         var macro = (args?["macro"] as JsonObject)?.Deserialize(EngineJson.Default.MacroModel)
             ?? throw new EngineRequestException("Macro manquante.", "Missing macro.");
-        long runId = ++_nextRunId;
+        long runId = ++_lastTestRunId;
         _core.Post(new CoreCommand(CoreCommandKind.TestMacro, 0, Stopwatch.GetTimestamp(), MacroCompiler.Compile(macro), runId));
         return new JsonObject { ["runId"] = runId };
     }

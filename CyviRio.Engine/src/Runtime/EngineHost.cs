@@ -181,7 +181,7 @@ public sealed partial class EngineHost : IDisposable
             }
             case "newProfile":
             {
-                var p = new ProfileModel { Id = _profiles.NewProfileId(), FormatVersion = 3 };
+                var p = new ProfileModel { Id = _profiles.NewProfileId(), FormatVersion = ProfileModel.CurrentFormat };
                 p.Name = _profiles.UniqueName(ProfileSanitizer.CleanName(Json.Str(payload?["name"]) ?? "",
                     English ? "New profile" : "Nouveau profil"), p.Id);
                 _profiles.Save(p);

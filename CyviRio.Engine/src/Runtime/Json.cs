@@ -17,8 +17,7 @@ internal static class Json
 
     public static int? Int(JsonNode? node)
     {
-        double? d = Double(node);
-        return d is { } x && x >= int.MinValue && x <= int.MaxValue ? (int)Math.Round(x) : null;
+        return Double(node) is { } x && x >= int.MinValue && x <= int.MaxValue ? (int)Math.Round(x) : null;
     }
 
     public static double? Double(JsonNode? node) =>
