@@ -24,10 +24,10 @@ internal static class ImportGuard
     private const int KeyF10 = 68;
     private const int KeyMenu = 349;
 
-    // Only these keys can spell one of those combos (1 is Esc). A profile
+    // Only these keys can spell one of those combos. A profile
     // bound to the rest can never produce them, so it gets no report.
     private static bool CanBeDangerous(int key) =>
-        key is 1 or KeyTab or KeySpace
+        key is InputIds.KeyEscape or KeyTab or KeySpace
             or KeyF4 or KeyF10 or KeyMenu;
 
     // Left and right ctrl.
@@ -164,10 +164,9 @@ internal static class ImportGuard
         // modifier.
         return key switch
         {
-            // 1 is Esc.
-            1 when ctrl && shift => ComboCtrlShiftEsc,
-            1 when ctrl => ComboCtrlEsc,
-            1 when alt => ComboAltEsc,
+            InputIds.KeyEscape when ctrl && shift => ComboCtrlShiftEsc,
+            InputIds.KeyEscape when ctrl => ComboCtrlEsc,
+            InputIds.KeyEscape when alt => ComboAltEsc,
             KeyTab when alt => ComboAltTab,
             KeySpace when alt => ComboAltSpace,
             KeyF4 when alt => ComboAltF4,

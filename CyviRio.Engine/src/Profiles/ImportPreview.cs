@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+
 namespace CyviRio.Engine.Profiles;
 
 /// Builds a JSON object describing what one exported profile would bring in,
@@ -39,16 +41,16 @@ internal static class ImportPreview
     /// Reads p, done and conflicts without changing them. Counts and dangers reflect p as it stands
     /// when this is called.
     /// </summary>
-    public static System.Text.Json.Nodes.JsonObject ToJson(
-        ProfileModel p, ImportGuard.Neutralization done, System.Text.Json.Nodes.JsonArray conflicts)
+    public static JsonObject ToJson(
+        ProfileModel p, ImportGuard.Neutralization done, JsonArray conflicts)
     {
-        var macros = new System.Text.Json.Nodes.JsonArray();
+        var macros = new JsonArray();
 
         foreach (var macro in p.Macros)
         {
             var (keys, more) = PressOrder(macro);
 
-            macros.Add(new System.Text.Json.Nodes.JsonObject
+            macros.Add(new JsonObject
             {
                 ["name"] = macro.Name,
                 ["keys"] = Strings(keys),
@@ -58,7 +60,7 @@ internal static class ImportPreview
 
         // Type-text bindings, in full, so the importer can read what they
         // would type before accepting them.
-        var texts = new System.Text.Json.Nodes.JsonArray();
+        var texts = new JsonArray();
 
         foreach (var binding in p.Bindings)
         {
@@ -66,7 +68,7 @@ internal static class ImportPreview
             {
                 // A missing text is written as an empty string, and enter is false unless the
                 // action's Enter is true.
-                texts.Add(new System.Text.Json.Nodes.JsonObject
+                texts.Add(new JsonObject
                 {
                     ["input"] = binding.Input,
                     ["label"] = binding.Label,
@@ -76,7 +78,7 @@ internal static class ImportPreview
             }
         }
 
-        return new System.Text.Json.Nodes.JsonObject
+        return new JsonObject
         {
             ["name"] = p.Name,
             ["games"] = Strings(p.Games),
@@ -95,9 +97,9 @@ internal static class ImportPreview
 
     /// Every Windows combo a macro, a binding or a combo in this profile can
     /// press, one entry per source that presses any.
-    public static System.Text.Json.Nodes.JsonArray Dangers(ProfileModel p)
+    public static JsonArray Dangers(ProfileModel p)
     {
-        var list = new System.Text.Json.Nodes.JsonArray();
+        var list = new JsonArray();
 
         foreach (var macro in p.Macros)
         {
@@ -106,7 +108,7 @@ internal static class ImportPreview
             // found.
             if (combos.Count > 0)
             {
-                list.Add(new System.Text.Json.Nodes.JsonObject
+                list.Add(new JsonObject
                 {
                     ["kind"] = "macro",
                     ["name"] = macro.Name,
@@ -133,7 +135,7 @@ internal static class ImportPreview
                 var combos = ImportGuard.ComboDangers(pressed);
                 if (combos.Count > 0)
                 {
-                    list.Add(new System.Text.Json.Nodes.JsonObject
+                    list.Add(new JsonObject
                     {
                         ["kind"] = "binding",
                         ["input"] = binding.Input,
@@ -150,7 +152,7 @@ internal static class ImportPreview
 
             if (combos.Count > 0)
             {
-                list.Add(new System.Text.Json.Nodes.JsonObject
+                list.Add(new JsonObject
                 {
                     ["kind"] = "combo",
                     ["name"] = combo.Name,
@@ -166,9 +168,9 @@ internal static class ImportPreview
     /// Each value becomes a JSON string node, in input order. The cast lets the array take them as
     /// JsonNode items.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonArray Strings(IEnumerable<string> values)
+    private static JsonArray Strings(IEnumerable<string> values)
     {
-        return new System.Text.Json.Nodes.JsonArray(values.Select(v =>
-            (System.Text.Json.Nodes.JsonNode?)System.Text.Json.Nodes.JsonValue.Create(v)).ToArray());
+        return new JsonArray(values.Select(v =>
+            (JsonNode?)JsonValue.Create(v)).ToArray());
     }
 }

@@ -57,8 +57,8 @@ internal static class LibraryMerge
         for (var i = 2; ; i++)
         {
             var suffix = " " + i.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            var candidate = (wanted.Length + suffix.Length > 64
-                ? wanted[..(64 - suffix.Length)] : wanted) + suffix;
+            var candidate = (wanted.Length + suffix.Length > ProfileSanitizer.MaxName
+                ? wanted[..(ProfileSanitizer.MaxName - suffix.Length)] : wanted) + suffix;
             if (!taken.Contains(candidate)) return candidate;
         }
     }
@@ -92,7 +92,7 @@ internal static class LibraryMerge
             if (existing is not null) return existing;
             // At 32 library folders nothing new is created and the caller gets null, so the macro
             // lands outside any folder.
-            if (data.MacroFolders.Count >= 32) return null;
+            if (data.MacroFolders.Count >= ProfileSanitizer.MaxFolders) return null;
             data.MacroFolders.Add(f); return f;
         }
         foreach (var f in source.MacroFolders) FolderIn(f);
@@ -110,14 +110,14 @@ internal static class LibraryMerge
             var match = data.Macros.Find(e => Key(e) == key && NameMatches(e.Name, m.Name, source.Name));
             if (match is not null) { macroMap[m.Id] = match.Id; merged++; continue; }
 
-            // Une copie du modèle de mur de rythme se réunit avec celle de la bibliothèque :
+            // Une copie du modèle de wall dash se réunit avec celle de la bibliothèque :
             // une seule macro pour deux touches.
             if (fuseTemplates && FuseTemplate(data, m, source.Name, messages, messagesEn) is string fused)
             { macroMap[m.Id] = fused; merged++; continue; }
 
             // The count includes entries added earlier in this loop, so merging never takes the
             // library past 256 macros. A null in the map marks a dropped macro.
-            if (data.Macros.Count >= 256)
+            if (data.Macros.Count >= ProfileSanitizer.MaxMacros)
             {
                 macroMap[m.Id] = null; dropped++; droppedMacros++;
                 continue;
@@ -151,7 +151,7 @@ internal static class LibraryMerge
             var match = data.Combos.Find(e => Key(e) == key && NameMatches(e.Name, c.Name, source.Name));
             if (match is not null) { comboMap[c.Id] = match.Id; merged++; continue; }
             // Same rules as for macros, with a limit of 64 and no folders.
-            if (data.Combos.Count >= 64)
+            if (data.Combos.Count >= ProfileSanitizer.MaxCombos)
             {
                 comboMap[c.Id] = null; dropped++; droppedCombos++;
                 continue;
@@ -213,7 +213,7 @@ internal static class LibraryMerge
     }
 
     /// <summary>
-    /// Réunit une copie du modèle de mur de rythme avec la copie de même nom et mêmes sorties
+    /// Réunit une copie du modèle de wall dash avec la copie de même nom et mêmes sorties
     /// déjà présente dans la bibliothèque. Rend l'identifiant de la copie gardée, ou null.
     /// </summary>
     private static string? FuseTemplate(MacrosFileModel data, MacroModel m, string profileName,

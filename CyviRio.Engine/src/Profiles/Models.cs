@@ -71,7 +71,7 @@ internal sealed class MacroModel
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
-    public string Color { get; set; } = "#8B5CF6";
+    public string Color { get; set; } = ProfileSanitizer.DefaultColor;
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Folder { get; set; }
     public List<TrackModel> Tracks { get; set; } = [];

@@ -1,5 +1,4 @@
-using System.Text.Json;
-using CyviRio.Engine.Runtime;
+using System.Text.Json.Serialization;
 
 namespace CyviRio.Engine.Profiles;
 
@@ -51,7 +50,7 @@ internal sealed class ProfileFileModel
 /// <summary>Le modèle de <c>macros.json</c>.</summary>
 internal sealed class MacrosFileModel
 {
-    public int FormatVersion { get; set; } = 1;
+    public int FormatVersion { get; set; } = MacroLibrary.FormatVersion;
     public List<MacroModel> Macros { get; set; } = [];
     public List<ComboModel> Combos { get; set; } = [];
     public List<string> MacroFolders { get; set; } = [];
@@ -67,21 +66,21 @@ internal sealed class BindingModel
     /// <summary>
     /// Null leaves the field out of the JSON; IsPaddle reads null as false.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? Paddle { get; set; }
     /// <summary>Laisse passer la touche physique en plus de l'action.</summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public bool? PassThrough { get; set; }
     /// <summary>Le nom affiché de la touche ; absent quand il est nul.</summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Label { get; set; }
 
     /// <summary>
     /// Computed from the nullable field and kept out of the JSON.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public bool IsPaddle => Paddle == true;
 
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public bool IsPassThrough => PassThrough == true;
 }

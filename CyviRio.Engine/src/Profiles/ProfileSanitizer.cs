@@ -33,11 +33,10 @@ internal static class ProfileSanitizer
             if (b is null || !InputIds.TryParse(b.Input, out var input) || !InputIds.IsTrigger(input)
                 || !seen.Add((input, b.IsPaddle)))
                 continue;
-            var action = CleanAction(b.Action);
             bindings.Add(new BindingModel
             {
                 Input = InputIds.Format(input),
-                Action = action,
+                Action = CleanAction(b.Action),
                 Paddle = b.IsPaddle ? true : null,
                 PassThrough = b.IsPassThrough ? true : null,
                 Label = string.IsNullOrWhiteSpace(b.Label) ? null : Cut(b.Label!.Trim()),

@@ -116,8 +116,7 @@ internal sealed class ProfileStore
         {
             try
             {
-                string text = File.ReadAllText(file);
-                var model = JsonSerializer.Deserialize(text, EngineJson.Default.ProfileModel);
+                var model = JsonSerializer.Deserialize(File.ReadAllText(file), EngineJson.Default.ProfileModel);
                 int formatVersion = model?.FormatVersion ?? 1;
                 var p = ProfileSanitizer.Sanitize(model);
                 string fileKey = Path.GetFileNameWithoutExtension(file);
@@ -144,7 +143,7 @@ internal sealed class ProfileStore
                 // A missing or null model counts as format 1. A format-3 file that still carries
                 // macros, combos or folders is also sent through conversion so it gets rewritten
                 // without them.
-                if (formatVersion < 3 ||
+                if (formatVersion < ProfileModel.CurrentFormat ||
                     p.Macros.Count + p.Combos.Count + p.MacroFolders.Count > 0)
                 {
                     // A convertir, ou encore à nettoyer : le fichier sera réécrit sans
@@ -555,8 +554,8 @@ internal sealed class ProfileStore
             string suffix = " (" + n + ")";
             // The base name is cut so that name plus suffix stays within 64 characters. Example: a
             // 64-character name with " (2)" keeps its first 60 characters.
-            string room = name.Length + suffix.Length > 64
-                ? name.Substring(0, 64 - suffix.Length) : name;
+            string room = name.Length + suffix.Length > ProfileSanitizer.MaxName
+                ? name.Substring(0, ProfileSanitizer.MaxName - suffix.Length) : name;
             string candidate = room + suffix;
             if (!Taken(candidate)) return candidate;
         }
@@ -586,7 +585,7 @@ internal sealed class ProfileStore
         {
             // With no default left, the profile with id "default" is preferred, otherwise the
             // first by name.
-            var p = Get("default") ?? All()[0];
+            var p = Get(DefaultContent.DefaultProfileId) ?? All()[0];
             p.IsDefault = true;
             if (!_unconverted.Contains(p.Id)) WriteFile(p);
             Bump(p.Id);

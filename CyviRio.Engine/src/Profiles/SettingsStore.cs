@@ -14,7 +14,7 @@ namespace CyviRio.Engine.Profiles;
 /// <summary>Stockage de settings.json + fusion atomique des pushes partiels. Sanitiser puissant.</summary>
 internal static class SettingsStore
 {
-    // Défauts / bornes (MVP.md). La source unique reste CyviRio/src/settings/store.ts.
+    // Défauts / bornes. La source unique reste CyviRio/src/settings/store.ts.
     public static readonly string[] OverlayModes = ["pad", "padSimple", "sticks", "keyboardMouse"];
     /// <summary>
     /// The first entry of each allowed list is what Pick falls back to for an unknown value.
@@ -74,7 +74,7 @@ internal static class SettingsStore
     /// </summary>
     private const uint LocaleAllowNeutralNames = 0x08000000;
 
-    // ----- Overlay v2 : conversion héritage → format continu + caps dures -----
+    // ----- Overlay : conversion héritage → format continu + caps dures -----
 
     /// <summary>Ancien `overlayCorner` (nommé) → position continue.</summary>
     public static (double X, double Y) PositionOf(string corner)
@@ -122,18 +122,18 @@ internal static class SettingsStore
                     // Letters first, then an integer string. For example, "xl" gives 180, "120"
                     // gives 120, and "huge" gives 100. Range limits are applied later by Sanitize.
                     return LegacySize(letters) is { } legacy ? legacy
-                        : int.TryParse(letters, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : 100;
+                        : int.TryParse(letters, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : OverlaySizeDefault;
                 }
                 case JsonTokenType.Number:
                     if (reader.TryGetInt32(out var number)) return number;
                     // Non-integer numbers are rounded, so 12.6 becomes 13.
                     if (reader.TryGetDouble(out var real) && double.IsFinite(real)) return (int)Math.Round(real);
-                    return 100;
+                    return OverlaySizeDefault;
                 default:
                     // A converter must leave the reader on the last token of the value. Skip
                     // consumes a whole object or array, so the surrounding JSON still parses.
                     reader.Skip();
-                    return 100;
+                    return OverlaySizeDefault;
             }
         }
 
@@ -141,7 +141,7 @@ internal static class SettingsStore
             => writer.WriteNumberValue(value);
     }
 
-    /// <summary>Copie de secours à côté de settings.json (Settings/USB : le fichier disparaît, MVP.md → Endurcissement).</summary>
+    /// <summary>Copie de secours à côté de settings.json (Settings/USB : le fichier disparaît).</summary>
     public static string BackupPath(string path) => path + ".bak";
 
     /// <summary>Code de langue interne (fr/en) d'une langue Windows (« fr-FR », « fr-BE », « en-US », « en »...) :
@@ -184,7 +184,7 @@ internal static class SettingsStore
     internal static Func<string?> SystemLanguage { get; set; } = ReadWindowsLanguage;
 
     /// <summary>Lecture de settings.json qui DISTINGUE l'absent (vrai premier lancement) de l'illisible
-    /// (fichier corrompu : l'utilisateur garde ses réglages, sauvegarde de secours tentée — audit).</summary>
+    /// (fichier corrompu : l'utilisateur garde ses réglages, sauvegarde de secours tentée).</summary>
     internal static SettingsModel Load(string path, Func<string?> systemLanguage)
     {
         var backup = BackupPath(path);
@@ -208,25 +208,25 @@ internal static class SettingsStore
                 EngineLog.Error($"Réglages illisibles ({Path.GetFileName(path)})", error);
                 // Le fichier illisible est GARDÉ (renommé .illisible-*) et la copie de secours tentée :
                 // l'ancien code recopiait l'illisible SUR le bak par-dessus son dernier bon état — seul
-                // filet — et l'utilisateur retombait sur des défauts sans trace (Settings v2, [F-PROF-1]).
+                // filet — et l'utilisateur retombait sur des défauts sans trace.
                 var aside = SetAside(path);
                 var details = aside is null ? "" : $" ; fichier illisible gardé : {Path.GetFileName(aside)}";
                 // SetAside runs first so that copying the backup onto path never overwrites the
                 // unreadable file. If setting it aside failed, the unreadable file is left where
                 // it is and only the in-memory settings come from the backup.
-                if (TryRead(backup, out var fromBackup2, out _) == ReadResult.Ok)
+                if (TryRead(backup, out var recovered, out _) == ReadResult.Ok)
                 {
                     if (aside is not null) TryCopy(backup, path); // rétablit la copie sur disque, illisible mis de côté
                     EngineLog.Warn($"Réglages repris de la copie de secours {Path.GetFileName(backup)}{details}");
-                    return Sanitize(fromBackup2!);
+                    return Sanitize(recovered!);
                 }
                 EngineLog.Warn($"Réglages : pas de copie de secours lisible, valeurs par défaut{details}");
                 return NewDefaults(systemLanguage);
         }
     }
 
-    /// <summary>Écriture atomique + secours : copie du fichier lisible AVANT recréation
-    /// (Endurcissement MVP.md), ou mise de côté du fichier illisible — jamais d'écrasement d'un
+    /// <summary>Écriture atomique + secours : copie du fichier lisible AVANT recréation,
+    /// ou mise de côté du fichier illisible — jamais d'écrasement d'un
     /// fichier qu'on n'a pas su lire.</summary>
     public static void Save(string path, SettingsModel settings)
     {
@@ -235,8 +235,7 @@ internal static class SettingsStore
         // The existing file is read before anything is written. A readable file is copied to .bak
         // first, so the backup always holds the last good state. An unreadable one must be moved
         // away, or the save is refused. A missing file needs neither.
-        var result = TryRead(path, out _, out _);
-        switch (result)
+        switch (TryRead(path, out _, out _))
         {
             case ReadResult.Ok:
                 TryCopy(path, BackupPath(path));
@@ -335,14 +334,14 @@ internal static class SettingsStore
         return null;
     }
 
-    /// <summary>Sanitiseur PUISSANT (défaut N°33) : toute entrée est bornée avant usage / écriture.</summary>
+    /// <summary>Sanitiseur PUISSANT : toute entrée est bornée avant usage / écriture.</summary>
     public static SettingsModel Sanitize(SettingsModel s)
     {
         var c = s.Clone();
         // Anything other than "en" becomes "fr", including other languages such as "de".
         // LanguageFor maps those to "en", but that mapping only applies to first-run defaults.
         c.Language = string.Equals(s.Language, "en", StringComparison.OrdinalIgnoreCase) ? "en" : "fr";
-        c.ToggleHotkey = Hotkey.TryParse(s.ToggleHotkey, out var hotkey) ? hotkey.ToString() : "ctrl+alt+key:31";
+        c.ToggleHotkey = Hotkey.TryParse(s.ToggleHotkey, out var hotkey) ? hotkey.ToString() : Hotkey.DefaultText;
         c.Theme = Pick(s.Theme, ThemeIds);
         c.Accent = ProfileSanitizer.CleanColor(s.Accent);
         c.AccentStrong = ProfileSanitizer.CleanColor(s.AccentStrong);
@@ -354,13 +353,13 @@ internal static class SettingsStore
                 c.Accent = accent;
                 c.AccentStrong = strong;
             }
-        // Must run after Pick at 302. Pick has already turned the unknown "lavender" into the
+        // Must run after the Pick above. Pick has already turned the unknown "lavender" into the
         // first theme, "violet", and this block then redirects it to its replacement id and
         // colours.
         if (string.Equals(s.Theme?.Trim(), ThemeLavenderLegacy, StringComparison.OrdinalIgnoreCase))
         {
-            (c.Accent, c.AccentStrong) = Themes.First(t => t.Id == ThemeLavenderReplacement) is var replacement
-                ? (replacement.Accent, replacement.AccentStrong) : (c.Accent, c.AccentStrong);
+            var replacement = Themes.First(t => t.Id == ThemeLavenderReplacement);
+            (c.Accent, c.AccentStrong) = (replacement.Accent, replacement.AccentStrong);
             c.Theme = ThemeLavenderReplacement;
         }
         c.PadStyle = CleanPadStyle(s.PadStyle);
@@ -378,11 +377,11 @@ internal static class SettingsStore
     /// listes fermées, position continue bornée, succession d'anciennes clés.</summary>
     private static void SanitizeOverlay(SettingsModel s, SettingsModel r)
     {
-        var hotkey = Hotkey.TryParse(s.OverlayHotkey, out var overlay) ? overlay.ToString() : "ctrl+alt+key:18";
+        var hotkey = Hotkey.TryParse(s.OverlayHotkey, out var overlay) ? overlay.ToString() : Hotkey.OverlayDefaultText;
         // Never lets the overlay key equal the toggle key. The fallback moves to the alternate
         // combination when the toggle already uses the default one.
         if (hotkey == r.ToggleHotkey)
-            hotkey = r.ToggleHotkey == "ctrl+alt+key:18" ? "ctrl+alt+key:19" : "ctrl+alt+key:18";
+            hotkey = r.ToggleHotkey == Hotkey.OverlayDefaultText ? Hotkey.OverlayFallbackText : Hotkey.OverlayDefaultText;
         r.OverlayHotkey = hotkey;
         r.OverlayMode = Pick(s.OverlayMode, OverlayModes);
         r.OverlayStick = Pick(s.OverlayStick, OverlaySticks);
@@ -419,7 +418,7 @@ internal static class SettingsStore
         return Math.Round(Math.Clamp(value, 0, 1), 2, MidpointRounding.AwayFromZero);
     }
 
-    /// <summary>Millièmes, bornes dures : les valeurs ne sont jamais grossières (cf. [F-PROF-12]).</summary>
+    /// <summary>Millièmes, bornes dures : les valeurs ne sont jamais grossières.</summary>
     private static double Thousandth(double value) =>
         Math.Round(Math.Clamp(value, 0, 1), 3, MidpointRounding.AwayFromZero);
 
@@ -493,7 +492,7 @@ internal static class SettingsStore
                     $"Touche Rocket League invalide pour « {key} » (touche clavier ou bouton souris attendu).",
                     $"Invalid Rocket League key for \"{key}\" (keyboard key or mouse button expected).");
             // The switch is used only for its assignments. Its default arm is steerRight, which is
-            // safe because line 424 already filtered the keys.
+            // safe because the check above already filtered the keys.
             var _ = key switch
             {
                 "jump" => clone.Jump = id,
@@ -525,10 +524,10 @@ internal static class SettingsStore
                 // Validated strictly here, so a bad shortcut throws instead of being silently
                 // replaced by Sanitize's fallback. A null or absent value keeps the current key.
                 case "toggleHotkey":
-                    var hotkeyText = Json.Str(node);
-                    if (hotkeyText is not null && !Hotkey.TryParse(hotkeyText, out _))
+                    var toggleHotkeyText = Json.Str(node);
+                    if (toggleHotkeyText is not null && !Hotkey.TryParse(toggleHotkeyText, out _))
                         throw new EngineRequestException("Raccourci invalide.", "Invalid shortcut.");
-                    c.ToggleHotkey = hotkeyText ?? c.ToggleHotkey; break; // validé strictement ici (l'UI s'apprête à sauver)
+                    c.ToggleHotkey = toggleHotkeyText ?? c.ToggleHotkey; break; // validé strictement ici (l'UI s'apprête à sauver)
                 case "accent": c.Accent = Json.Str(node) ?? c.Accent; break;
                 case "accentStrong": c.AccentStrong = Json.Str(node) ?? c.AccentStrong; break;
                 // An unrecognised theme name leaves theme and accents unchanged rather than
@@ -551,10 +550,10 @@ internal static class SettingsStore
                 case "firstRunDone": c.FirstRunDone = Json.Bool(node) ?? c.FirstRunDone; break;
                 case "autoUpdate": c.AutoUpdate = Json.Bool(node) ?? c.AutoUpdate; break;
                 case "overlayHotkey":
-                    var hotkeyText2 = Json.Str(node);
-                    if (hotkeyText2 is not null && !Hotkey.TryParse(hotkeyText2, out _))
+                    var overlayHotkeyText = Json.Str(node);
+                    if (overlayHotkeyText is not null && !Hotkey.TryParse(overlayHotkeyText, out _))
                         throw new EngineRequestException("Raccourci invalide.", "Invalid shortcut.");
-                    c.OverlayHotkey = hotkeyText2 ?? c.OverlayHotkey; break;
+                    c.OverlayHotkey = overlayHotkeyText ?? c.OverlayHotkey; break;
                 case "overlayMode": c.OverlayMode = Json.Str(node) ?? c.OverlayMode; break;
                 case "overlayStick": c.OverlayStick = Json.Str(node) ?? c.OverlayStick; break;
                 case "overlaySimpleSticks": c.OverlaySimpleSticks = Json.Str(node) ?? c.OverlaySimpleSticks; break;
@@ -622,7 +621,7 @@ internal static class SettingsStore
         return Sanitize(c);
     }
 
-    // Forme exacte de settings.json (keys attendues par sidebar.js, audit).
+    // Forme exacte de settings.json (keys attendues par la page).
     public static JsonObject ToJson(SettingsModel s) => new()
     {
         ["language"] = s.Language,
