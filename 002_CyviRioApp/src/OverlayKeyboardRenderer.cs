@@ -84,7 +84,7 @@ internal sealed class OverlayKeyboardRenderer : OverlayRenderer
         {
             InputIds.Left => _left.GetBounds(),
             InputIds.Right => _right.GetBounds(),
-            InputIds.Wheel => _wheel.GetBounds(),
+            InputIds.Middle => _wheel.GetBounds(),
             InputIds.Xbutton1 => _x1.GetBounds(),
             InputIds.Xbutton2 => _x2.GetBounds(),
             _ => RectangleF.Empty,
@@ -211,7 +211,7 @@ internal sealed class OverlayKeyboardRenderer : OverlayRenderer
 
 			if (IsDown(keys, InputIds.Left)) Look.Pressed(g, _left);
 			if (IsDown(keys, InputIds.Right)) Look.Pressed(g, _right);
-			if (IsDown(keys, InputIds.Wheel)) Look.Pressed(g, _wheel);
+			if (IsDown(keys, InputIds.Middle)) Look.Pressed(g, _wheel);
 			if (IsDown(keys, InputIds.Xbutton1)) Look.Pressed(g, _x1);
 			if (IsDown(keys, InputIds.Xbutton2)) Look.Pressed(g, _x2);
 		}

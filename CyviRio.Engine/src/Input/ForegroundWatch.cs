@@ -2,7 +2,7 @@ namespace CyviRio.Engine.Input;
 
 /// <summary>
 /// suivi de la fenêtre au premier plan, portion testable
-/// (gabarit R1 : données pures, sans conséquence).
+/// (données pures, sans conséquence).
 /// </summary>
 internal sealed class ForegroundWatch
 {

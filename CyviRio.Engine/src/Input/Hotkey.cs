@@ -9,8 +9,8 @@ internal sealed record Hotkey(bool Ctrl, bool Alt, bool Shift, bool Win, int Key
     /// <summary>
     /// On a failed parse, TryParse hands back this value.
     /// </summary>
-    public static readonly Hotkey Default = new(true, true, false, false, 0x031);
-    public static readonly Hotkey OverlayDefault = new(true, true, false, false, 0x018);
+    public static readonly Hotkey Default = new(true, true, false, false, 0x31);
+    public static readonly Hotkey OverlayDefault = new(true, true, false, false, 0x18);
     public const string DefaultText = "ctrl+alt+key:31";
     public const string OverlayDefaultText = "ctrl+alt+key:18";
     public const string OverlayFallbackText = "ctrl+alt+key:19";
@@ -196,11 +196,11 @@ internal static partial class InputIds
             var scan = code & 0xff;
             // GetKeyNameTextW takes the scancode in bits 16 to 23 and the extended flag in bit 24.
             // Code 0x11c becomes 0x11C0000.
-            var scanOnly = scan << 16 | ((code & ExtendedBit) != 0 ? 1 << 24 : 0);
+            var keyNameParam = scan << 16 | ((code & ExtendedBit) != 0 ? 1 << 24 : 0);
             Span<char> buffer = stackalloc char[64];
             fixed (char* p = buffer)
             {
-                var length = OperatingSystem.IsWindows() ? Win32.GetKeyNameTextW(scanOnly, p, buffer.Length) : 0;
+                var length = OperatingSystem.IsWindows() ? Win32.GetKeyNameTextW(keyNameParam, p, buffer.Length) : 0;
                 if (length > 0)
                     return new string(p, 0, length);
             }

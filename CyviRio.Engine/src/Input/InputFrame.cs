@@ -1,5 +1,3 @@
-using CyviRio.Engine.Native;
-
 namespace CyviRio.Engine.Input;
 
 /// <summary>

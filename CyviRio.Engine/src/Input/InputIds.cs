@@ -3,7 +3,7 @@ namespace CyviRio.Engine.Input;
 internal static partial class InputIds
 {
     /// <summary>Codes des boutons de souris, tels que le routeur les tient : MouseBase + bouton.</summary>
-    public const int Left = MouseBase + MouseLeft, Right = MouseBase + MouseRight, Wheel = MouseBase + MouseMiddle,
+    public const int Left = MouseBase + MouseLeft, Right = MouseBase + MouseRight, Middle = MouseBase + MouseMiddle,
         Xbutton1 = MouseBase + MouseX1, Xbutton2 = MouseBase + MouseX2;
 
     /// <summary>

@@ -33,16 +33,16 @@ internal sealed class InputRouter
     private CaptureRequest? _capture;
     private Recorder? _recorder;
     private bool _altGrCtrl;
-    private readonly byte[] _keyState = new byte[512];
+    private readonly byte[] _keyState = new byte[InputIds.KeyCount];
     /// <summary>
     /// Buttons 0..4, exposed as codes 512..516.
     /// </summary>
-    private readonly byte[] _mouseState = new byte[5];
+    private readonly byte[] _mouseState = new byte[InputIds.MouseButtonCount];
     /// <summary>
     /// 16 x 64 bits cover codes 0..1023, keys and mouse buttons together.
     /// </summary>
     private readonly ulong[] _down = new ulong[16];
-    private readonly long[] _lastKeyDown = new long[512];
+    private readonly long[] _lastKeyDown = new long[InputIds.KeyCount];
     private LiveConfig _snapshot = LiveConfig.Empty;
     private Hotkey _hotkey = Hotkey.Default;
     private Hotkey _overlayHotkey = Hotkey.OverlayDefault;
@@ -94,7 +94,7 @@ internal sealed class InputRouter
     /// <summary>
     /// The uint cast also rejects negative codes.
     /// </summary>
-    public bool IsDown(int code) => (uint)code < 1024u && (_down[code >> 6] & 1UL << (code & 63)) is not 0;
+    public bool IsDown(int code) => (uint)code < InputIds.CodeCount && (_down[code >> 6] & 1UL << (code & 63)) is not 0;
 
     /// <summary>
     /// Reads the ends of every state table and of the snapshot's tables; callers get only the sum.
@@ -195,13 +195,13 @@ internal sealed class InputRouter
             return true;
         }
 
-        // Code 1 : Échap, qui annule la capture.
+        // Échap annule la capture.
         var capture = Capture;
         // TakeCapture lets only one caller finish a given request.
-        if (capture is not null && !repeat && (capture.Accepts(code) || code is 1) && TakeCapture(capture))
+        if (capture is not null && !repeat && (capture.Accepts(code) || code is InputIds.KeyEscape) && TakeCapture(capture))
         {
             _keyState[code] = Swallowed;
-            _listener.OnCaptureDone(capture, code is 1 ? -1 : code);
+            _listener.OnCaptureDone(capture, code is InputIds.KeyEscape ? -1 : code);
             return true;
         }
 
@@ -219,12 +219,12 @@ internal sealed class InputRouter
 
     public bool OnMouseButton(int button, bool down, long timestamp)
     {
-        if ((uint)button >= 5u)
+        if ((uint)button >= InputIds.MouseButtonCount)
         {
             return false;
         }
 
-        int code = 512 + button;
+        int code = InputIds.MouseBase + button;
         Recorder?.Add(code, down, timestamp, false);
         if (!down)
         {
@@ -254,7 +254,7 @@ internal sealed class InputRouter
 
         var capture = Capture;
         // A left click stamped before LeftClickFrom is not captured.
-        if (capture is { WantsMouse: true } && (button is not 0 || timestamp >= capture.LeftClickFrom) && TakeCapture(capture))
+        if (capture is { WantsMouse: true } && (button is not InputIds.MouseLeft || timestamp >= capture.LeftClickFrom) && TakeCapture(capture))
         {
             _mouseState[button] = Swallowed;
             _listener.OnCaptureDone(capture, code);
@@ -264,11 +264,10 @@ internal sealed class InputRouter
         var snapshot = Snapshot;
         if (snapshot.MouseBound[button])
         {
-            bool pass = !snapshot.Pass[code];
-            // Here pass is true when the press is blocked, that is when Pass[code] is false.
-            _mouseState[button] = pass ? Routed : RoutedNotBlocked;
+            bool block = !snapshot.Pass[code];
+            _mouseState[button] = block ? Routed : RoutedNotBlocked;
             _core.Post(new(CoreCommandKind.Press, code, timestamp, snapshot, 0));
-            return pass;
+            return block;
         }
 
         return false;
@@ -324,7 +323,7 @@ internal sealed class InputRouter
         }
         else if (InputIds.IsMouseButton(code))
         {
-            state = Volatile.Read(ref _mouseState[code - 512]);
+            state = Volatile.Read(ref _mouseState[code - InputIds.MouseBase]);
         }
         else
         {
@@ -350,7 +349,7 @@ internal sealed class InputRouter
 
     private void ForgetMouseButton(int button, long timestamp)
     {
-        int code = 512 + button;
+        int code = InputIds.MouseBase + button;
         byte state = _mouseState[button];
         _mouseState[button] = Passed;
         SetBit(code, false);

@@ -1,5 +1,3 @@
-using CyviRio.Engine.Native;
-
 namespace CyviRio.Engine.Input;
 
 // Pur et statique pour tester la préparation de codes sans message Win32 ni clavier physique nécessaire.

@@ -59,7 +59,7 @@ internal sealed class KeyboardLayout
     /// Only the low 16 bits count, and only 0x0409 gives us. For example, 0x0809 gives iso.
     /// </summary>
     public static string KindForLanguage(int langId) =>
-        (ushort)(langId & ushort.MaxValue) is 0x0409 ? UsKind : IsoKind;
+        (langId & ushort.MaxValue) is 0x0409 ? UsKind : IsoKind;
 
     public static unsafe string DetectKind()
     {
