@@ -85,9 +85,8 @@ public OverlayDualSenseRenderer(OverlayOptions options,float scale)
 	_touch=OverlayShapes.Parse(SymPath(TouchRight));
 	var lr=OverlayShapes.Parse(LightRight);_lights=[lr,OverlayShapes.Mirror(lr,300)];
 	_rt=OverlayShapes.Parse(R2Path);_lt=OverlayShapes.Mirror(_rt,300);_triggerBox=_rt.GetBounds();
-	var rtBase=System.Linq.Enumerable.ToArray(
-		System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(BodyRight,3),
-			c=>new[]{new PointF(c[0],c[1]),new PointF(c[2],c[3]),new PointF(c[4],c[5]),new PointF(c[6],c[7])}));
+	var rtBase=BodyRight.Take(3).Select(
+			c=>new[]{new PointF(c[0],c[1]),new PointF(c[2],c[3]),new PointF(c[4],c[5]),new PointF(c[6],c[7])}).ToArray();
 	(int,float,float)[] stops=[(0,.95f,1),(1,0,1),(2,0,.12f)];
 	_r1=Polygon(OverlayShapes.Band(rtBase,stops,-5,BumperOuter,.08f));_l1=OverlayShapes.Mirror(_r1,300);
 	_r1Down=Polygon(OverlayShapes.Band(rtBase,stops,.6f,BumperOuter,.08f));
@@ -103,8 +102,8 @@ public OverlayDualSenseRenderer(OverlayOptions options,float scale)
 		Moved(OverlayShapes.Parse("M-5.6 -5.6L5.6 5.6M5.6 -5.6L-5.6 5.6"),Faces[1].at), // X
 		Moved(OverlayShapes.Parse("M-5.4 -5.4h10.8v10.8h-10.8z"),Faces[2].at),	// square
 		Circle(Faces[3].at,6.2f)];
-	_back=Turned(OverlayShapes.Round(new RectangleF(-5,-12.5f,10,25),5),Back,-10);
-	_start=Turned(OverlayShapes.Round(new RectangleF(-5,-12.5f,10,25),5),Start,10);
+	_back=Turned(OverlayShapes.Round(new RectangleF(-5,-12.5f,10,25),5),Back,-SmallTilt);
+	_start=Turned(OverlayShapes.Round(new RectangleF(-5,-12.5f,10,25),5),Start,SmallTilt);
 	// The print marks sit 24 units above the pills.
 	_createPrint=Moved(OverlayShapes.Parse(CreatePrint),new PointF(Back.X,Back.Y-24));
 	_optionsPrint=Moved(OverlayShapes.Parse(OptionsPrint),new PointF(Start.X,Start.Y-24));
@@ -155,8 +154,8 @@ public override void DrawDynamic(Graphics g,in PadSnapshot p,ReadOnlySpan<ulong>
 }
 public override void Dispose() {
 	base.Dispose();
-	foreach(var g in new[]{_body,_deck,_touch,_rt,_lt,_r1,_l1,_r1Down,_l1Down,_back,_start,
+	foreach(var path in new[]{_body,_deck,_touch,_rt,_lt,_r1,_l1,_r1Down,_l1Down,_back,_start,
 		_createPrint,_optionsPrint,_guide,_guideMark,_mute}.Concat(_lights).Concat(_arms).Concat(_armTris)
-			.Concat(_faces).Concat(_symbols))g.Dispose();
+			.Concat(_faces).Concat(_symbols))path.Dispose();
 }
 }}

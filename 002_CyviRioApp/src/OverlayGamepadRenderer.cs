@@ -6,7 +6,7 @@ namespace CyviRio.App {
 // One geometry layer for the pad renderers.
 abstract class OverlayGamepadRenderer:OverlayRenderer {
 	public static readonly SizeF Size=new(240,188);
-	protected const float K=.40f;
+	protected const float ArtScale=.40f;
 	protected const byte TriggerPressed=30;
 	protected const float CapR=33f;
 	internal const float StickWellR=54;
@@ -25,10 +25,10 @@ abstract class OverlayGamepadRenderer:OverlayRenderer {
 	protected OverlayGamepadRenderer(OverlayOptions options,float scale,float top,RectangleF pill,
 		float capScale=1):base(options,scale,7f/3) {
 		_top=top;_capScale=capScale;_capR=Look.CapRadius(CapR);
-		_message=OverlayRenderer.UiFont(26,true);_pill=OverlayShapes.Round(pill,pill.Height/2);
+		_message=UiFont(26);_pill=OverlayShapes.Round(pill,pill.Height/2);
 		_solid=new SolidBrush(Color.FromArgb(255,Look.Backing));
 	}
-	protected override void Transform(Graphics g) {g.ScaleTransform(K,K);g.TranslateTransform(0,-_top);}
+	protected override void Transform(Graphics g) {g.ScaleTransform(ArtScale,ArtScale);g.TranslateTransform(0,-_top);}
 	protected void Solid(Graphics g,GraphicsPath piece) {g.FillPath(_solid,piece);}
 	protected abstract void DrawBumpers(Graphics g);
 	protected abstract void DrawCase(Graphics g);
@@ -47,7 +47,7 @@ abstract class OverlayGamepadRenderer:OverlayRenderer {
 		_ltPatch=Patch(_ltAt,DrawShell);_rtPatch=Patch(_rtAt,DrawShell);
 	}
 	Rectangle DeviceRect(RectangleF r) {
-		float scale=Scale*K;
+		float scale=Scale*ArtScale;
 		return Rectangle.FromLTRB(Math.Max(0,(int)Math.Floor(r.Left*scale)-1),
 			Math.Max(0,(int)Math.Floor((r.Top-_top)*scale)-1),
 			(int)Math.Ceiling(r.Right*scale)+1,
@@ -90,7 +90,7 @@ abstract class OverlayGamepadRenderer:OverlayRenderer {
 		if(m>1){float scale=1/MathF.Sqrt(m);dx*=scale;dy*=scale;}
 		float limit=Travel*_capScale;
 		if(stick>=0&&Look.TrailOnFullPad) {
-			long now=Clock.Invoke();
+			long now=Clock();
 			_trails[stick].Observe(now,dx,dy);
 			Look.Trail(g,_trails[stick],now,c.X,c.Y,limit,SvgHairline,_capR*_capScale,false);
 		}

@@ -38,8 +38,7 @@ internal sealed class OverlayKeyboardRenderer : OverlayRenderer
 
 		public OverlayKeyboardRenderer(OverlayOptions options, float scale) : base(options, scale, 1f)
     {
-        var kind = KeyboardLayout.DetectKind();
-        Layout = KeyboardLayout.Get(kind);
+        Layout = KeyboardLayout.Get(KeyboardLayout.DetectKind());
 
         _panel = OverlayShapes.Round(new RectangleF(0.5f, 0.5f, Size.Width - 1f, Size.Height - 1f), 18f);
         var drawn = new HashSet<int>(Codes);
@@ -67,7 +66,7 @@ internal sealed class OverlayKeyboardRenderer : OverlayRenderer
     }
 
 		private static readonly int[] Codes = [1, 41, 2, 3, 4, 5, 6, 15, 16, 17, 18, 19, 20, 58, 30, 31, 32, 33, 34, 42, 86, 44, 45, 46, 47, 48, 29, 347, 56, 57];
-		private static readonly int[] MouseCodes = [512, 513, 514, 515, 516];
+		private static readonly int[] MouseCodes = [InputIds.Left, InputIds.Right, InputIds.Middle, InputIds.Xbutton1, InputIds.Xbutton2];
 		private readonly GraphicsPath _mouse, _left, _right, _wheel, _x1, _x2;
 		private readonly RectangleF _mouseBox;
 
@@ -188,7 +187,7 @@ internal sealed class OverlayKeyboardRenderer : OverlayRenderer
 
 		public override void DrawStatic(Graphics g)
 		{
-			g.Clear(System.Drawing.Color.Transparent);
+			g.Clear(Color.Transparent);
 			Look.Panel(g, _panel);
 			foreach (var c in _caps)
 			{

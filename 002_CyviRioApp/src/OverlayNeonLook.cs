@@ -16,17 +16,17 @@ internal sealed class OverlayNeonLook : OverlayLook
 
     static readonly Color GlassLight = Color.FromArgb(90, 8, 8, 14); // trigger and key body
 
-    static readonly Color Halo = Color.FromArgb(158, 0, 0, 0); // the halo strokes read against
+    static readonly Color Halo = Color.FromArgb(158, 0, 0, 0); // the dark halo under every stroke
 
     static readonly Color TextHalo = Color.FromArgb(153, 0, 0, 0); // every glyph reads over the art itself
 
     static readonly Color CapRim = Color.FromArgb(140, 0, 0, 0); // a thin lip around every tilt head and puck
 
     readonly Color _idle; // the pad line when nothing here is lit
-    readonly Color _glyph;// the set's own colors: the word held IN the crew's accent
-    readonly Color _value; // a readout's own color — the engine's neon ink
+    readonly Color _glyph;// glyph ink: white tinted with the accent
+    readonly Color _value; // a readout's own color: white tinted with the strong accent
 
-    readonly OverlayLook.Kit _kit = new OverlayLook.Kit();
+    readonly Kit _kit = new Kit();
     readonly Pen _valueHalo;  // a readout's own halo: dark, so the glowing ink stands clear
     readonly Pen _trailPen = new Pen(Color.White, 1f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
     readonly Dictionary<(GraphicsPath, int, float, float), OverlaySprite> _sprites = new();
@@ -204,9 +204,9 @@ internal sealed class OverlayNeonLook : OverlayLook
         if (pressed) g.DrawPath(_kit.Pen(Strong, U(1.2f)), shape);
     }
 
-    public override void Outline(Graphics g, GraphicsPath shape, OverlayLook.Weight weight, bool opaque = false)
+    public override void Outline(Graphics g, GraphicsPath shape, Weight weight, bool opaque = false)
     {
-        // Every weight gets the same stroke; `opaque` is accepted and ignored.
+        // Each weight picks its stroke width; `opaque` is accepted and ignored.
         var width = weight switch
         {
             Weight.Key => U(1.3f),
@@ -215,7 +215,7 @@ internal sealed class OverlayNeonLook : OverlayLook
             _ => U(1.5f),
         };
         bool keys = weight is Weight.Key; // a real key body carries the flat fill; the rest carry none
-        Stroke(g, shape, width, keys ? GlassLight : (Color?)null, glowAlpha: weight == Weight.Line2 ? 110f : 150f);
+        Stroke(g, shape, width, keys ? GlassLight : null, glowAlpha: weight == Weight.Line2 ? 110f : 150f);
     }
 
     public override void Pressed(Graphics g, GraphicsPath shape, float rim)
@@ -233,7 +233,7 @@ internal sealed class OverlayNeonLook : OverlayLook
 
     public override void Well(Graphics g, PointF c, float r)
     {
-        using var ring = OverlayLook.CirclePath(c, r);
+        using var ring = CirclePath(c, r);
         Stroke(g, ring, U(1.2f), null, 120f);
     }
 
@@ -255,9 +255,9 @@ internal sealed class OverlayNeonLook : OverlayLook
     public override void Seam(Graphics g, PointF a, PointF b)
         => g.DrawLine(_kit.Pen(Alpha(_idle, 120), U(1f)), a, b);
 
-    public override void Glyph(Graphics g, GraphicsPath? fill, GraphicsPath? stroke, float strokeWidth, OverlayLook.Tone tone, bool pressed)
+    public override void Glyph(Graphics g, GraphicsPath? fill, GraphicsPath? stroke, float strokeWidth, Tone tone, bool pressed)
     {
-        var color = pressed ? Color.White : (tone == OverlayLook.Tone.Dim ? Alpha(_glyph, 190) : _glyph);
+        var color = pressed ? Color.White : (tone == Tone.Dim ? Alpha(_glyph, 190) : _glyph);
         if (fill is not null)
         {
             g.DrawPath(_kit.Pen(TextHalo, U(1f)), fill);
@@ -292,14 +292,14 @@ internal sealed class OverlayNeonLook : OverlayLook
     public override void Cap(Graphics g, PointF at, float r, bool clicked) => Dome(g, at, r, clicked, r * 1.7f); // r*1.7 glow
     public override void Disc(Graphics g, PointF at, float r, bool clicked) => Dome(g, at, r, clicked, r * 1.8f); // r*1.8 glow
 
-    public override void Puck(Graphics g, PointF at, float r, OverlayLook.PuckState state)
+    public override void Puck(Graphics g, PointF at, float r, PuckState state)
     {
         var save = g.Save();
         g.TranslateTransform(at.X, at.Y);
         // Beyond gets the wider, hotter glow; Dead a dimmed, washed-out body.
-        bool beyond = state == OverlayLook.PuckState.Beyond;
+        bool beyond = state == PuckState.Beyond;
         g.FillEllipse(RoundGlow(beyond ? r * 2.8f : r * 2.2f, beyond), OverlayShapes.Circle(0, 0, beyond ? r * 2.8f : r * 2.2f)); // r*2.8 glow beyond, r*2.2 otherwise
-        g.FillEllipse(_kit.Brush(state == OverlayLook.PuckState.Dead ? Alpha(Mix(Color.White, Accent, 0.5f), 180) : Strong), OverlayShapes.Circle(0, 0, r));
+        g.FillEllipse(_kit.Brush(state == PuckState.Dead ? Alpha(Mix(Color.White, Accent, 0.5f), 180) : Strong), OverlayShapes.Circle(0, 0, r));
         g.DrawEllipse(_kit.Pen(CapRim, Math.Max(0.8f, 0.9f / Scale)), OverlayShapes.Circle(0, 0, r));
         g.FillEllipse(_kit.Brush(Color.White), OverlayShapes.Circle(0, 0, r * 0.32f));
         g.Restore(save);

@@ -86,7 +86,7 @@ internal sealed class OverlayPadRenderer : OverlayGamepadRenderer
     private const string StartIcon = "M-5.5 -3.6h11M-5.5 0h11M-5.5 3.6h11";
 
     // D-pad masks: Up, Down, Left, Right.
-    private static readonly ushort[] ArmMasks = [0x0001, 0x0002, 0x0004, 0x0008];
+    private static readonly ushort[] ArmMasks = [PadSnapshot.DPadUp, PadSnapshot.DPadDown, PadSnapshot.DPadLeft, PadSnapshot.DPadRight];
     private static readonly RectangleF[] ArmBoxes =
     [
         RectangleF.FromLTRB(DPad.X - ArmHalf - 3.5f, DPad.Y - ArmReach - 3.5f, DPad.X + ArmHalf + 3.5f, DPad.Y - ArmHalf),
@@ -97,10 +97,10 @@ internal sealed class OverlayPadRenderer : OverlayGamepadRenderer
     // Y above, A below, X left, B right.
     private static readonly (string Label, PointF Center, ushort Mask)[] Faces =
     [
-        ("Y", new PointF(Abxy.X, Abxy.Y - 36), 0x8000),
-        ("A", new PointF(Abxy.X, Abxy.Y + 36), 0x1000),
-        ("X", new PointF(Abxy.X - 36, Abxy.Y), 0x4000),
-        ("B", new PointF(Abxy.X + 36, Abxy.Y), 0x2000)
+        ("Y", new PointF(Abxy.X, Abxy.Y - 36), PadSnapshot.Y),
+        ("A", new PointF(Abxy.X, Abxy.Y + 36), PadSnapshot.A),
+        ("X", new PointF(Abxy.X - 36, Abxy.Y), PadSnapshot.X),
+        ("B", new PointF(Abxy.X + 36, Abxy.Y), PadSnapshot.B)
     ];
 
     public OverlayPadRenderer(OverlayOptions options, float scale)
@@ -182,8 +182,8 @@ internal sealed class OverlayPadRenderer : OverlayGamepadRenderer
         foreach (GraphicsPath path in _armArrows)
             Look.Glyph(g, path, null, 0, OverlayLook.Tone.Dim);
 
-        Look.Well(g, Ls, 54);
-        Look.Well(g, Rs, 54);
+        Look.Well(g, Ls, StickWellR);
+        Look.Well(g, Rs, StickWellR);
 
         Look.GroupWell(g, Abxy, 58);
         for (int i = 0; i < Faces.Length; i++)
@@ -210,9 +210,9 @@ internal sealed class OverlayPadRenderer : OverlayGamepadRenderer
         }
 
         Triggers(g, in p, _lt, _rt, TriggerBox);
-        if (p.IsDown(0x0100))
+        if (p.IsDown(PadSnapshot.LeftBumper))
             Look.BumperDown(g, _lbDown);
-        if (p.IsDown(0x0200))
+        if (p.IsDown(PadSnapshot.RightBumper))
             Look.BumperDown(g, _rbDown);
 
         for (int i = 0; i < ArmMasks.Length; i++)
@@ -232,24 +232,24 @@ internal sealed class OverlayPadRenderer : OverlayGamepadRenderer
                 Look.Ring(g, _faces[i]);
                 Look.Glyph(g, _letters[i], null, 0, OverlayLook.Tone.Bright, true);
             }
-        if (p.IsDown(0x0020))
+        if (p.IsDown(PadSnapshot.Back))
         {
             Look.Pressed(g, _back);
             Look.Glyph(g, null, _backIcon, Hairline, OverlayLook.Tone.Bright, true);
         }
-        if (p.IsDown(0x0010))
+        if (p.IsDown(PadSnapshot.Start))
         {
             Look.Pressed(g, _start);
             Look.Glyph(g, null, _startIcon, Hairline, OverlayLook.Tone.Bright, true);
         }
-        if (p.IsDown(0x0400))
+        if (p.IsDown(PadSnapshot.Guide))
         {
             Look.Pressed(g, _guide);
             Look.Glyph(g, _guideMark, null, 0, OverlayLook.Tone.Bright, true);
         }
 
-        Cap(g, Ls, p.Lx, p.Ly, p.IsDown(0x0040), 0);
-        Cap(g, Rs, p.Rx, p.Ry, p.IsDown(0x0080), 1);
+        Cap(g, Ls, p.Lx, p.Ly, p.IsDown(PadSnapshot.LeftStick), 0);
+        Cap(g, Rs, p.Rx, p.Ry, p.IsDown(PadSnapshot.RightStick), 1);
     }
 
     public override void Dispose()

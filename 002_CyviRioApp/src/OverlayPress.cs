@@ -12,18 +12,18 @@ namespace CyviRio.App;
 /// </summary>
 internal sealed class OverlayPress : IDisposable
 {
-    private readonly System.Drawing.Color _accent, _strong;
+    private readonly Color _accent, _strong;
     private readonly float _scale, _blur, _grow;
     private readonly int _auraBase, _auraStrong;
     // The colours a brush is built from.
-    private readonly System.Drawing.Color[] _stops;
+    private readonly Color[] _stops;
     private readonly Dictionary<(GraphicsPath, RectangleF), LinearGradientBrush> _fills = [];
     private readonly Dictionary<(GraphicsPath, RectangleF, float), Pen> _rims = [];
     private readonly Dictionary<(GraphicsPath, RectangleF), OverlaySprite> _auras = [];
     private readonly Dictionary<GraphicsPath, RectangleF> _bounds = [];
     private readonly Dictionary<float, GraphicsPath> _circles = [];
 
-    public OverlayPress(System.Drawing.Color accent, System.Drawing.Color strong, float scale,
+    public OverlayPress(Color accent, Color strong, float scale,
                         int fillAlpha, int auraBase, int auraStrong, float blur, float grow, bool vivid = false)
     {
         _accent = accent; _strong = strong; _scale = scale;
@@ -31,7 +31,7 @@ internal sealed class OverlayPress : IDisposable
         // otherwise the softer ramp with white mixed in.
         _stops = vivid
             ? [OverlayLook.Alpha(accent, fillAlpha), OverlayLook.Alpha(OverlayLook.Mix(accent, strong, 0.5f), fillAlpha), OverlayLook.Alpha(strong, fillAlpha)]
-            : SiteColors(accent, strong, fillAlpha);
+            : SoftRamp(accent, strong, fillAlpha);
         _auraBase = auraBase; _auraStrong = auraStrong; _blur = blur; _grow = grow;
     }
 
@@ -39,18 +39,17 @@ internal sealed class OverlayPress : IDisposable
     /// A gradient across <paramref name="box"/> at a slight angle, with the three stops evenly
     /// spaced, tiled and flipped past its ends.
     /// </summary>
-    private static LinearGradientBrush Brush(RectangleF box, System.Drawing.Color[] stops)
+    private static LinearGradientBrush Brush(RectangleF box, Color[] stops)
     {
-        var b = new LinearGradientBrush(box, System.Drawing.Color.White, System.Drawing.Color.White, 10f) { InterpolationColors = new ColorBlend(3) { Colors = stops, Positions = [0f, 0.5f, 1f] }, WrapMode = WrapMode.TileFlipXY };
-        return b;
+        return new LinearGradientBrush(box, Color.White, Color.White, 10f) { InterpolationColors = new ColorBlend(3) { Colors = stops, Positions = [0f, 0.5f, 1f] }, WrapMode = WrapMode.TileFlipXY };
     }
 
     /// <summary>
     /// The softer ramp: the accent mixed with white at two strengths, then the strong colour
     /// mixed with white, all at the given alpha.
     /// </summary>
-    public static System.Drawing.Color[] SiteColors(System.Drawing.Color accent, System.Drawing.Color strong, int alpha = 255)
-        => [OverlayLook.Alpha(OverlayLook.Mix(System.Drawing.Color.White, accent, 0.22f), alpha), OverlayLook.Alpha(OverlayLook.Mix(System.Drawing.Color.White, accent, 0.82f), alpha), OverlayLook.Alpha(OverlayLook.Mix(System.Drawing.Color.White, strong, 0.8f), alpha)];
+    public static Color[] SoftRamp(Color accent, Color strong, int alpha = 255)
+        => [OverlayLook.Alpha(OverlayLook.Mix(Color.White, accent, 0.22f), alpha), OverlayLook.Alpha(OverlayLook.Mix(Color.White, accent, 0.82f), alpha), OverlayLook.Alpha(OverlayLook.Mix(Color.White, strong, 0.8f), alpha)];
 
     /// <summary>A shape's bounds, measured once: <c>GetBounds</c> runs the curve flattener.</summary>
     public RectangleF Bounds(GraphicsPath shape)

@@ -5,7 +5,7 @@ using CyviRio.Engine;
 namespace CyviRio.App;
 
 /// <summary>
-/// The <see cref="OverlayStyle.SimplePad"/> renderer: a flat pad made of a soft face-plate, a well under each joystick, four shoulder/trigger
+/// The <see cref="OverlayOptions.SimplePad"/> renderer: a flat pad made of a soft face-plate, a well under each joystick, four shoulder/trigger
 /// tabs, a D-pad cross and a diamond of face buttons. The outlines are precomputed and stroked identically at rest and under press, so the pad
 /// never shifts between frames.
 /// </summary>
@@ -42,8 +42,8 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
 
     internal static Layout LayoutFor(OverlayOptions options) => options.SimpleRightStick ? Both : LeftOnly;
 
-    /// <summary>Bit for each cross arm, in DPad1/DPad2/DPad3/DPad4 order.</summary>
-    private static readonly ushort[] ArmMasks = [0x0001, 0x0002, 0x0004, 0x0008];
+    /// <summary>Bit for each cross arm, in Up/Down/Left/Right order.</summary>
+    private static readonly ushort[] ArmMasks = [PadSnapshot.DPadUp, PadSnapshot.DPadDown, PadSnapshot.DPadLeft, PadSnapshot.DPadRight];
 
     /// <summary>Center of each face diamond point, in FaceUp/FaceDown/FaceLeft/FaceRight order, with its button mask.</summary>
     private readonly (PointF Center, ushort Mask)[] _faces;
@@ -51,7 +51,7 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
     /// <summary>Each face diamond point's pressed shape, same order as <see cref="_faces"/>.</summary>
     private readonly GraphicsPath[] _facesPressed;
 
-    private readonly Layout _l;
+    private readonly Layout _layout;
     private readonly float _lsDisc, _rsDisc;
 
     /// <summary>Each D-Pad arm's box, the clip under which the cross is lit when that arm is pressed.</summary>
@@ -74,76 +74,75 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
 
     public OverlaySimplePadRenderer(OverlayOptions options, float scale) : base(options, scale, 1.0f)
     {
-        _l = LayoutFor(options);
+        _layout = LayoutFor(options);
         _lsDisc = Look.DiscRadius(LsDisc);
         _rsDisc = Look.DiscRadius(RsDisc);
 
-        _plate = OverlayShapes.Round(new(0.5f, 0.5f, _l.Size.Width - 1, _l.Size.Height - 1), PlateRadius);
+        _plate = OverlayShapes.Round(new(0.5f, 0.5f, _layout.Size.Width - 1, _layout.Size.Height - 1), PlateRadius);
         // The four button boxes: the look's own tab shape when it has one, else a rounded rectangle.
-        _lt = Look.Tab(_l.Lt, true, true) ?? Rounded(_l.Lt, 7, 3, 3, 3);
-        _rt = Look.Tab(_l.Rt, true, false) ?? Rounded(_l.Rt, 3, 7, 3, 3);
-        _lb = Look.Tab(_l.Lb, false, true) ?? OverlayShapes.Round(_l.Lb, 3);
-        _rb = Look.Tab(_l.Rb, false, false) ?? OverlayShapes.Round(_l.Rb, 3);
-        _cross = Look.Cross(_l.DPad, _l.ArmHalf, _l.ArmReach) ?? Cross(_l.DPad, _l.ArmHalf, _l.ArmReach, 2.5f);
+        _lt = Look.Tab(_layout.Lt, true, true) ?? Rounded(_layout.Lt, 7, 3, 3, 3);
+        _rt = Look.Tab(_layout.Rt, true, false) ?? Rounded(_layout.Rt, 3, 7, 3, 3);
+        _lb = Look.Tab(_layout.Lb, false, true) ?? OverlayShapes.Round(_layout.Lb, 3);
+        _rb = Look.Tab(_layout.Rb, false, false) ?? OverlayShapes.Round(_layout.Rb, 3);
+        _cross = Look.Cross(_layout.DPad, _layout.ArmHalf, _layout.ArmReach) ?? Cross(_layout.DPad, _layout.ArmHalf, _layout.ArmReach, 2.5f);
 
         // Each arm's light box, reaching from the cross's middle to just past the arm's tip.
-        float dx = _l.DPad.X, dy = _l.DPad.Y, armHalf = _l.ArmHalf, reach = _l.ArmReach;
+        float dx = _layout.DPad.X, dy = _layout.DPad.Y, armHalf = _layout.ArmHalf, reach = _layout.ArmReach;
         _armBoxes =
         [
-            RectangleF.FromLTRB(dx - armHalf - 1.5f, dy - reach - 1.5f, dx + armHalf + 1.5f, dy - armHalf), // DPad1
-            RectangleF.FromLTRB(dx - armHalf - 1.5f, dy + armHalf, dx + armHalf + 1.5f, dy + reach + 1.5f), // DPad2
-            RectangleF.FromLTRB(dx - reach - 1.5f, dy - armHalf - 1.5f, dx - armHalf, dy + armHalf + 1.5f), // DPad3
-            RectangleF.FromLTRB(dx + armHalf, dy - armHalf - 1.5f, dx + reach + 1.5f, dy + armHalf + 1.5f), // DPad4
+            RectangleF.FromLTRB(dx - armHalf - 1.5f, dy - reach - 1.5f, dx + armHalf + 1.5f, dy - armHalf), // Up
+            RectangleF.FromLTRB(dx - armHalf - 1.5f, dy + armHalf, dx + armHalf + 1.5f, dy + reach + 1.5f), // Down
+            RectangleF.FromLTRB(dx - reach - 1.5f, dy - armHalf - 1.5f, dx - armHalf, dy + armHalf + 1.5f), // Left
+            RectangleF.FromLTRB(dx + armHalf, dy - armHalf - 1.5f, dx + reach + 1.5f, dy + armHalf + 1.5f), // Right
         ];
 
         // The face diamond: FaceUp, FaceDown, FaceLeft, FaceRight.
         _faces =
         [
-            (new PointF(_l.Face.X, _l.Face.Y - _l.FaceGap), 0x8000), (new PointF(_l.Face.X, _l.Face.Y + _l.FaceGap), 0x1000),
-            (new PointF(_l.Face.X - _l.FaceGap, _l.Face.Y), 0x4000), (new PointF(_l.Face.X + _l.FaceGap, _l.Face.Y), 0x2000),
+            (new PointF(_layout.Face.X, _layout.Face.Y - _layout.FaceGap), PadSnapshot.Y), (new PointF(_layout.Face.X, _layout.Face.Y + _layout.FaceGap), PadSnapshot.A),
+            (new PointF(_layout.Face.X - _layout.FaceGap, _layout.Face.Y), PadSnapshot.X), (new PointF(_layout.Face.X + _layout.FaceGap, _layout.Face.Y), PadSnapshot.B),
         ];
 
         // Each diamond point's pressed shape, a little larger than its outline.
-        _facesPressed = _faces.Select(f => OverlayRenderer.Circle(f.Center, _l.FaceR + 0.75f)).ToArray();
+        _facesPressed = _faces.Select(f => Circle(f.Center, _layout.FaceR + 0.75f)).ToArray();
 
         // Each trigger/bumper label in the active controller convention.
-        string ll, lb, rt_, rb_;
+        string lt, lb, rt, rb;
         if (!options.PlayStation && options.Nintendo)
-            (ll, lb, rt_, rb_) = ("ZL", "L", "ZR", "R");
+            (lt, lb, rt, rb) = ("ZL", "L", "ZR", "R");
         else if (options.PlayStation)
-            (ll, lb, rt_, rb_) = ("L2", "L1", "R2", "R1");
+            (lt, lb, rt, rb) = ("L2", "L1", "R2", "R1");
         else
-            (ll, lb, rt_, rb_) = ("LT", "LB", "RT", "RB");
-        _ltText = Look.Label(ll, _l.Lt) ?? Text(ll, _l.Lt);
-        _lbText = Look.Label(lb, _l.Lb) ?? Text(lb, _l.Lb);
-        _rtText = Look.Label(rt_, _l.Rt) ?? Text(rt_, _l.Rt);
-        _rbText = Look.Label(rb_, _l.Rb) ?? Text(rb_, _l.Rb);
+            (lt, lb, rt, rb) = ("LT", "LB", "RT", "RB");
+        _ltText = Look.Label(lt, _layout.Lt) ?? Text(lt, _layout.Lt);
+        _lbText = Look.Label(lb, _layout.Lb) ?? Text(lb, _layout.Lb);
+        _rtText = Look.Label(rt, _layout.Rt) ?? Text(rt, _layout.Rt);
+        _rbText = Look.Label(rb, _layout.Rb) ?? Text(rb, _layout.Rb);
         // The face marks, only when the look draws them.
         _marks = Look.FaceMarks ? FaceMarks(options) : null;
 
-        List<GraphicsPath> outlines = [_lt, _lb, _rt, _rb, _cross, .. _faces.Select(f => OverlayRenderer.Circle(f.Center, _l.FaceR))];
-        _outlines = [.. outlines];
+        _outlines = [_lt, _lb, _rt, _rb, _cross, .. _faces.Select(f => Circle(f.Center, _layout.FaceR))];
         _labels = [_ltText, _lbText, _rtText, _rbText];
 
-        _message = OverlayRenderer.UiFont(RsDisc, true);
-        _pill = OverlayShapes.Round(new(_l.Size.Width / 2 - 78, _l.Size.Height / 2 - 9, 156, RsR), 12);
+        _message = UiFont(RsDisc, true);
+        _pill = OverlayShapes.Round(new(_layout.Size.Width / 2 - 78, _layout.Size.Height / 2 - 9, 156, RsR), 12);
     }
 
     public override bool Animating => Look.TrailOnPads && OverlayStickParts.Trail.AnyFading(_trails);
 
     /// <summary>The four diamond points' marks: PlayStation shapes (triangle, cross, square, circle) as icons, none for a Nintendo layout,
     /// else the Y/A/X/B letters as glyphs.</summary>
-    private ValueTuple<GraphicsPath?, GraphicsPath?>[]? FaceMarks(OverlayOptions options)
+    private (GraphicsPath? Glyph, GraphicsPath? Icon)[]? FaceMarks(OverlayOptions options)
     {
         PointF P(PointF v, float x, float y) => new(v.X + x, v.Y + y);
         if (options.Nintendo && !options.PlayStation)
             return null;
-        float r = _l.FaceR * 0.5f;
-        var marks = new ValueTuple<GraphicsPath?, GraphicsPath?>[_faces.Length];
+        float r = _layout.FaceR * 0.5f;
+        var marks = new (GraphicsPath? Glyph, GraphicsPath? Icon)[_faces.Length];
         if (options.PlayStation)
         {
             PointF up = _faces[0].Center, down = _faces[1].Center, left = _faces[2].Center, right = _faces[3].Center;
-            marks[0] = (null, OverlayRenderer.Polygon([P(up, 0, -r), P(up, r * 0.95f, r * 0.65f), P(up, -r * 0.95f, r * 0.65f)]));
+            marks[0] = (null, Polygon([P(up, 0, -r), P(up, r * 0.95f, r * 0.65f), P(up, -r * 0.95f, r * 0.65f)]));
             var cross = new GraphicsPath();
             float q = r * 0.75f;
             cross.AddLine(P(down, -q, -q), P(down, q, q));
@@ -154,15 +153,15 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
             var square = new GraphicsPath();
             square.AddRectangle(new RectangleF(left.X - side, left.Y - side, 2 * side, 2 * side));
             marks[2] = (null, square);
-            marks[3] = (null, OverlayRenderer.Circle(right, r * 0.85f));
+            marks[3] = (null, Circle(right, r * 0.85f));
             return marks;
         }
-        using var family = OverlayRenderer.LabelFamily(out FontStyle labelStyle);
+        using var family = LabelFamily(out FontStyle labelStyle);
         string[] glyphs = ["Y", "A", "X", "B"];
         for (int i = 0; i < _faces.Length; i++)
         {
             var path = new GraphicsPath();
-            path.AddString(glyphs[i], family, (int)labelStyle, _l.FaceR * 1.25f, PointF.Empty, StringFormat.GenericTypographic);
+            path.AddString(glyphs[i], family, (int)labelStyle, _layout.FaceR * 1.25f, PointF.Empty, StringFormat.GenericTypographic);
             var b = path.GetBounds();
             using var center = new Matrix();
             center.Translate(_faces[i].Center.X - (b.X + b.Width / 2), _faces[i].Center.Y - (b.Y + b.Height / 2));
@@ -208,7 +207,7 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
     private static GraphicsPath Text(string text, RectangleF box)
     {
         var path = new GraphicsPath();
-        using var family = OverlayRenderer.LabelFamily(out FontStyle labelStyle);
+        using var family = LabelFamily(out FontStyle labelStyle);
         path.AddString(text, family, (int)labelStyle, 9.5f, PointF.Empty, StringFormat.GenericTypographic);
         var b = path.GetBounds();
         using var center = new Matrix();
@@ -222,12 +221,12 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
         g.Clear(Color.Transparent);
         Look.Panel(g, _plate);
         // The well rings under the joysticks.
-        Look.Well(g, _l.Ls, LsR);
-        if (_l.Rs is { } rs) Look.Well(g, rs, RsR);
+        Look.Well(g, _layout.Ls, LsR);
+        if (_layout.Rs is { } rs) Look.Well(g, rs, RsR);
         // Drawn at rest and identical under press, so the pad never shifts when a button goes down.
         foreach (var outline in _outlines)
             Look.Outline(g, outline, OverlayLook.Weight.Line, false);
-        Look.Hub(g, _l.DPad, _l.ArmHalf);
+        Look.Hub(g, _layout.DPad, _layout.ArmHalf);
         foreach (var label in _labels) Look.Glyph(g, label, null, 0, OverlayLook.Tone.Text); // each trigger/bumper carries its convention's letter
         if (_marks is { } marks)
             foreach (var (glyph, icon) in marks)
@@ -240,15 +239,15 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
         if (!p.Connected)
         {
             _trails[0].Clear(); _trails[1].Clear();
-            Disc(g, _l.Ls, LsR, _lsDisc, 0, 0, false, null, now);
-            if (_l.Rs is { } idle) Disc(g, idle, RsR, _rsDisc, 0, 0, false, null, now);
+            Disc(g, _layout.Ls, LsR, _lsDisc, 0, 0, false, null, now);
+            if (_layout.Rs is { } idle) Disc(g, idle, RsR, _rsDisc, 0, 0, false, null, now);
             Look.NoPad(g, _pill, NoPadText, _message);
             return;
         }
-        Trigger(g, _lt, _l.Lt, p.Lt, true, _ltText);
-        Trigger(g, _rt, _l.Rt, p.Rt, false, _rtText);
-        if (p.IsDown(0x0100)) Lit(g, _lb, _lbText);
-        if (p.IsDown(0x0200)) Lit(g, _rb, _rbText);
+        Trigger(g, _lt, _layout.Lt, p.Lt, true, _ltText);
+        Trigger(g, _rt, _layout.Rt, p.Rt, false, _rtText);
+        if (p.IsDown(PadSnapshot.LeftBumper)) Lit(g, _lb, _lbText);
+        if (p.IsDown(PadSnapshot.RightBumper)) Lit(g, _rb, _rbText);
         // Each pressed D-Pad arm lights the cross, clipped to that arm's box.
         for (int i = 0; i < ArmMasks.Length; i++)
             if (p.IsDown(ArmMasks[i]))
@@ -262,8 +261,8 @@ internal sealed class OverlaySimplePadRenderer : OverlayRenderer
             if (_marks is { } glyphMarks)
                 Look.Glyph(g, glyphMarks[i].Glyph, glyphMarks[i].Icon, MarkStroke, OverlayLook.Tone.Bright, true);
         }
-        Disc(g, _l.Ls, LsR, _lsDisc, p.Lx, p.Ly, p.IsDown(0x0040), _trails[0], now);
-        if (_l.Rs is { } r) Disc(g, r, RsR, _rsDisc, p.Rx, p.Ry, p.IsDown(0x0080), _trails[1], now);
+        Disc(g, _layout.Ls, LsR, _lsDisc, p.Lx, p.Ly, p.IsDown(PadSnapshot.LeftStick), _trails[0], now);
+        if (_layout.Rs is { } r) Disc(g, r, RsR, _rsDisc, p.Rx, p.Ry, p.IsDown(PadSnapshot.RightStick), _trails[1], now);
     }
 
     /// <summary>A fully pressed bumper: its shape lit, and its label drawn lit.</summary>

@@ -34,7 +34,7 @@ sealed class OverlaySoberLook : OverlayLook
 
     static readonly Color Soft = Color.FromArgb(77, 255, 255, 255);
 
-    static readonly Color Bumper1 = Color.FromArgb(240, 30, 30, 34);
+    static readonly Color BumperFill = Color.FromArgb(240, 30, 30, 34);
 
     static readonly Color DeckLine = Color.FromArgb(36, 255, 255, 255);
 
@@ -144,7 +144,7 @@ sealed class OverlaySoberLook : OverlayLook
 
     public override void Bumper(Graphics g, GraphicsPath band)
     {
-        g.FillPath(kit.Brush(Bumper1), band);
+        g.FillPath(kit.Brush(BumperFill), band);
         g.DrawPath(kit.Pen(SurfaceEdge, U(1.5f)), band);
     }
 
@@ -278,10 +278,10 @@ sealed class OverlaySoberLook : OverlayLook
     public override void Puck(Graphics g, PointF at, float r, PuckState state)
     {
         var circle = OverlayShapes.Circle(at, r);
-        g.FillEllipse(kit.Brush(state == PuckState.Beyond ? Strong : state == PuckState.Dead ? White45 : System.Drawing.Color.White), circle);
+        g.FillEllipse(kit.Brush(state == PuckState.Beyond ? Strong : state == PuckState.Dead ? White45 : Color.White), circle);
         g.DrawEllipse(kit.Pen(PuckRim, Math.Max(0.8f, 0.9f / Scale)), circle);
         if (state == PuckState.Beyond)
-            g.FillEllipse(kit.Brush(System.Drawing.Color.White), OverlayShapes.Circle(at, r * 0.36f));
+            g.FillEllipse(kit.Brush(Color.White), OverlayShapes.Circle(at, r * 0.36f));
     }
 
     public override void Trail(Graphics g, OverlayStickParts.Trail trail, long now, float ox, float oy, float k, float width, float head, bool big)
@@ -304,7 +304,7 @@ sealed class OverlaySoberLook : OverlayLook
     }
 
     public override void NoPadText(Graphics g, GraphicsPath text)
-        => OverlayStickParts.NoPad(g, text, valueHalo, kit.Brush(System.Drawing.Color.White));
+        => OverlayStickParts.NoPad(g, text, valueHalo, kit.Brush(Color.White));
 
     public override void Dispose()
     {

@@ -31,7 +31,7 @@ internal sealed class OverlaySprite : IDisposable
 
     public void Dispose() => Bitmap.Dispose();
 
-    public static OverlaySprite Make(Graphics target, GraphicsPath shape, System.Drawing.Color color, float width, float blur, float scale)
+    public static OverlaySprite Make(Graphics target, GraphicsPath shape, Color color, float width, float blur, float scale)
     {
         using var brush = new SolidBrush(color);
         // A hollow ring never fills its middle, so there is nothing worth tinting at the centre.
@@ -64,14 +64,14 @@ internal sealed class OverlaySprite : IDisposable
         using var g = Graphics.FromImage(bmp);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.PixelOffsetMode = PixelOffsetMode.Half;
-        g.Clear(System.Drawing.Color.Transparent);
+        g.Clear(Color.Transparent);
 
         // Same transform as the live art: the bitmap's own origin is the shape's pixel, so
         // drawing it back is a single blit with nothing left to interpolate.
         g.TranslateTransform(margin, margin);
         g.ScaleTransform(zoom, zoom);
         g.TranslateTransform(-b.X, -b.Y);
-        if (clip is { } m0) g.SetClip(m0);
+        if (clip is { } clipBox) g.SetClip(clipBox);
 
         if (fill)
             g.FillPath(brush, shape);

@@ -149,17 +149,17 @@ internal static class OverlayStickParts
                     else h.Dispose();
                 }
             }
-            float dot = size * 0.1f, hund = 0;
-            for (int i = 0; i < Dot; i++) hund = Math.Max(hund, bounds[i].Width);
-            float third = Math.Max(bounds[LabelX].Width, bounds[LabelY].Width);
+            float dot = size * 0.1f, digitWidth = 0;
+            for (int i = 0; i < Dot; i++) digitWidth = Math.Max(digitWidth, bounds[i].Width);
+            float labelWidth = Math.Max(bounds[LabelX].Width, bounds[LabelY].Width);
             for (int i = 0; i < Chars.Length; i++)
             {
-                float cell = i < Dot ? hund : i >= LabelX ? third : bounds[i].Width;
+                float cell = i < Dot ? digitWidth : i >= LabelX ? labelWidth : bounds[i].Width;
                 _dx[i] = (cell - bounds[i].Width) / 2 - bounds[i].X;
             }
-            _labelCell = third + size * 0.45f; // the label plus a gap
+            _labelCell = labelWidth + size * 0.45f; // the label plus a gap
             _signCell = bounds[Minus].Width + dot;
-            _digitCell = hund + dot;
+            _digitCell = digitWidth + dot;
             _dotCell = bounds[Dot].Width + 2 * dot;
             _dy = bounds[0].Y + bounds[0].Height / 2;       // digit centerline
             Width = _labelCell + _signCell + 3 * _digitCell + _dotCell - dot;
@@ -301,7 +301,6 @@ internal static class OverlayStickParts
             _inkWidth ??= new float[_inkLine.Length];
             _inkShape ??= new PointF[2 * _inkLine.Length + InkArc + 1];
             double hz = Stopwatch.Frequency;
-            const int sub = InkSub, arc = InkArc;
             Span<PointF> cut = stackalloc PointF[_count + 1]; // an interpolated cut past them
             Span<float> cutAge = stackalloc float[_count + 1];
             int nCut = 0;
@@ -333,9 +332,9 @@ internal static class OverlayStickParts
                 var p1 = cut[i];
                 var p2 = cut[i + 1];
                 var p3 = cut[Math.Min(i + 2, nCut - 1)];
-                for (int j = 0; j < sub; j++)
+                for (int j = 0; j < InkSub; j++)
                 {
-                    float t = j / (float)sub;
+                    float t = j / (float)InkSub;
                     float t2 = t * t, t3 = t2 * t; // uniform Catmull-Rom
                     _inkLine[nLine] = new PointF(
                         0.5f * (2 * p1.X + (p2.X - p.X) * t + (2 * p.X - 5 * p1.X + 4 * p2.X - p3.X) * t2
@@ -363,9 +362,9 @@ internal static class OverlayStickParts
                 if (i == 0)
                 {
                     // The cap: the normal swept through a half turn about the head.
-                    for (int j = 1; j < arc; j++)
+                    for (int j = 1; j < InkArc; j++)
                     {
-                        double a = Math.PI * j / arc;
+                        double a = Math.PI * j / InkArc;
                         float rx = (float)(-ex * Math.Cos(a) - ey * Math.Sin(a));
                         float ry = (float)(-ey * Math.Cos(a) + ex * Math.Sin(a));
                         _inkShape[nShape++] = new PointF(_inkLine[0].X + rx * _inkWidth[0], _inkLine[0].Y + ry * _inkWidth[0]);

@@ -293,13 +293,13 @@ internal sealed class OverlayTournamentLook : OverlayLook
         g.DrawLine(_kit.Pen(NeedleInk, line * 0.8f, true), x1, y1, x2, y2);
     #endregion
 
-    #region Housings
+    #region Backing
 
     public override Color Backing => Navy;
 
     #endregion
 
-    #region Switchboard
+    #region Shell
 
     // The controller shell: navy body, the hatched deck, three pairs of
     // mirrored orange stripes and an orange strip under the deck.
@@ -353,7 +353,7 @@ internal sealed class OverlayTournamentLook : OverlayLook
     }
     #endregion
 
-    #region Text
+    #region Hatch and triggers
 
     static readonly Color HatchBack = Color.FromArgb(21, 24, 38), HatchLine = Color.FromArgb(31, 35, 55);
 
@@ -627,7 +627,7 @@ internal sealed class OverlayTournamentLook : OverlayLook
             fill.AddPolygon(TabPoints(pill.GetBounds()));
             _pills[pill] = fill;
         }
-        RectangleF b = Bounds(fill), area = Bounds(fill);
+        RectangleF b = Bounds(fill);
         using var format = new StringFormat
         {
             Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center
@@ -640,7 +640,7 @@ internal sealed class OverlayTournamentLook : OverlayLook
         _quad[2] = new PointF(b.X + w, b.Bottom);
         _quad[3] = new PointF(b.X, b.Bottom);
         g.FillPolygon(_kit.Brush(Accent), _quad);
-        g.DrawString(text, font, _kit.Brush(Color.White), area, format);
+        g.DrawString(text, font, _kit.Brush(Color.White), b, format);
     }
 
     public override void NoPadText(Graphics g, GraphicsPath text)
