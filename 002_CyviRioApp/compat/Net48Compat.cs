@@ -38,7 +38,7 @@ namespace CyviRio.App
         public static string[] Split(this string text, char separator, StringSplitOptions options)
         {
             IEnumerable<string> parts = text.Split(separator);
-            if (((int)options & 2) != 0) parts = parts.Select(p => p.Trim());
+            if ((options & StringSplitOptions.TrimEntries) != 0) parts = parts.Select(p => p.Trim());
             if ((options & StringSplitOptions.RemoveEmptyEntries) != 0) parts = parts.Where(p => p.Length > 0);
             return parts.ToArray();
         }

@@ -1,10 +1,8 @@
-using System.Drawing;
-
 namespace CyviRio.App;
 
 // Menus sombres : les menus contextuels gardaient le fond blanc
 // de Windows, hors du style de l'interface.
-internal sealed class DarkMenuRenderer : System.Windows.Forms.ToolStripProfessionalRenderer
+internal sealed class DarkMenuRenderer : ToolStripProfessionalRenderer
 {
     public static readonly Color Back = Color.FromArgb(21, 23, 28);         // --surface
     public static readonly Color Fore = Color.FromArgb(232, 232, 236);      // --text
@@ -13,13 +11,13 @@ internal sealed class DarkMenuRenderer : System.Windows.Forms.ToolStripProfessio
 
     public DarkMenuRenderer() : base(new Palette()) => RoundedEdges = false;
 
-    protected override void OnRenderItemText(System.Windows.Forms.ToolStripItemTextRenderEventArgs e)
+    protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
     {
         e.TextColor = Fore;
         base.OnRenderItemText(e);
     }
 
-    private sealed class Palette : System.Windows.Forms.ProfessionalColorTable
+    private sealed class Palette : ProfessionalColorTable
     {
         public override Color ToolStripDropDownBackground => Back;
         public override Color ImageMarginGradientBegin => Back;

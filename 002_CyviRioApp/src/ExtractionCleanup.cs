@@ -75,7 +75,7 @@ internal static class ExtractionCleanup
         foreach (var entry in searchDirectories.Split(Path.PathSeparator,
                      StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            string full, parent;
+            string full;
             try
             {
                 full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(entry));
@@ -85,7 +85,7 @@ internal static class ExtractionCleanup
             {
                 continue;
             }
-            parent = Path.GetDirectoryName(full)!;
+            var parent = Path.GetDirectoryName(full);
             if (parent is not null
                 && Path.IsPathFullyQualified(full)
                 && string.Equals(Path.TrimEndingDirectorySeparator(parent), required,

@@ -118,7 +118,7 @@ internal sealed class MainWindow : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        Native.UseDarkTitleBar(Handle, (Background.R) | (Background.G << 8) | (Background.B << 16));
+        Native.UseDarkTitleBar(Handle, Background.R | (Background.G << 8) | (Background.B << 16));
     }
 
     protected override void OnLoad(EventArgs e)
@@ -351,8 +351,7 @@ internal sealed class MainWindow : Form
             ? environment.CreateWebResourceResponse(
                 null, 404, "Not Found", ResponseHeaders)
             : environment.CreateWebResourceResponse(stream, 200, "OK",
-                "Content-Type: " + UiResources.ContentType(path)
-                + "\r\nCache-Control: no-cache\r\nX-Content-Type-Options: nosniff");
+                "Content-Type: " + UiResources.ContentType(path) + "\r\n" + ResponseHeaders);
     }
 
     // Lecture tolérante : l'objet COM peut déjà être libéré.

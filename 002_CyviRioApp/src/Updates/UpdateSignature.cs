@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 namespace CyviRio.App.Updates;
 
 /// <summary>
-/// Vérifie la signature ECDSA P-256 du binaire téléchargé : la clé privée signe, la
+/// Vérifie la signature ECDSA P-256 du manifeste téléchargé : la clé privée signe, la
 /// clé publique fournie (SPKI DER en base64) vérifie.
 /// </summary>
 internal static class UpdateSignature
