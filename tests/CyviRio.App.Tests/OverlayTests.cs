@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using CyviRio.Engine;
@@ -33,7 +35,7 @@ public sealed class OverlayTests : IDisposable
         var idle = new PadSnapshot(true, 0, 0, 0, 0, 0, 0, 0);
         var pressed = new PadSnapshot(true, 0xF3FF, 255, 255, 32767, 0, 0, -32767);
         var keys = new ulong[16];
-        foreach (var code in new[] { 17, 30, 512 }) keys[code >> 6] |= 1UL << (code & 63);
+        foreach (var code in new[] { 17, 30, InputIds.Left }) keys[code >> 6] |= 1UL << (code & 63);
         foreach (var mode in new[] { "pad", "playstation", "padSimple", "sticks", "keyboardMouse" })
             foreach (var style in new[] { "sober", "sticker", "neon", "tournament" })
             {
@@ -50,9 +52,9 @@ public sealed class OverlayTests : IDisposable
         using var window = OverlayWindow.Attach(_engine, demo: false);
         PressOverlayHotkey();
         Assert.True(Until(() => window.Visible) && _engine.OverlayShown);
-        IPadListener poller = _engine;
-        var pressed = Draw(window, () => poller.OnInputFrame(new InputFrame { Slot = 0, Buttons = PadSnapshot.A }));
-        var idle = Draw(window, () => poller.OnInputFrame(new InputFrame { Slot = 0 }));
+        IPadListener listener = _engine;
+        var pressed = Draw(window, () => listener.OnInputFrame(new InputFrame { Slot = 0, Buttons = PadSnapshot.A }));
+        var idle = Draw(window, () => listener.OnInputFrame(new InputFrame { Slot = 0 }));
         Assert.NotEqual(pressed, idle);
 
         _engine.HandleAsync("setSettings", new JsonObject { ["padStyle"] = "playstation" }).GetAwaiter().GetResult();
@@ -105,8 +107,8 @@ public sealed class OverlayTests : IDisposable
         try
         {
             var bytes = new byte[data.Stride * data.Height];
-            System.Runtime.InteropServices.Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
-            return Convert.ToBase64String(System.Security.Cryptography.SHA256.Create().ComputeHash(bytes));
+            Marshal.Copy(data.Scan0, bytes, 0, bytes.Length);
+            return Convert.ToBase64String(SHA256.Create().ComputeHash(bytes));
         }
         finally
         {
